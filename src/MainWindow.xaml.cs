@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using LiveCharts;
-using LiveCharts.Configurations;
 using LiveCharts.Defaults;
 using LiveCharts.Wpf;
 using PG_411_Configurator.HW;
