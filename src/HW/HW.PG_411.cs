@@ -484,13 +484,13 @@ namespace PG_411_Configurator.HW
         }
         public bool ReadTempAndCoef()
         {
-            // This reads 20 registers from 0x32, but only the first 16 are used: 8 signed
-            // temperatures, then 8 coefficients from response[8].
+            // This reads 20 registers from 0x32: 8 signed temperatures, then, past Temp9 and
+            // Temp10, the 8 coefficients from response[10], which is register 0x3C.
             if (modbus.SendFc3Ushort(modbus_address, 0x32, 20, ref response))
             {
                 for(int i = 0; i < 8; i++){
                     tempetatures[i] = (short)response[i];
-                    coef[i] = response[i+8];
+                    coef[i] = response[i+10];
                 }
                 return true;
             }
@@ -982,14 +982,14 @@ namespace PG_411_Configurator.HW
                 count_unread_archive = ConvertUINT32(response[47], response[48]);
             Thread.Sleep(200);
                 // The second block starts at 0x32. It holds 8 signed temperature points, then 8
-                // coefficients from response[8]. The password is at response[23], which is
+                // coefficients from response[10] (0x3C). The password is at response[23], which is
                 // register 0x49.
                 if (modbus.SendFc3Ushort(modbus_address, RegAddr_Temp1, 24, ref response))  // с 50 по 73
                 {
                     for (int i = 0; i < 8; i++)
                     {
                         tempetatures[i] = (short)response[i];
-                        coef[i] = response[i + 8];
+                        coef[i] = response[i + 10];
                     }
                     password = response[23];
                 }
