@@ -1420,7 +1420,7 @@ namespace PG_411_Configurator
                         {
                             // Maps the discreteness combo index to the value written to the
                             // device.
-                            case 0: pg.discret = 0; break;
+                            case 0: pg.discret = 1; break;
                             case 1: pg.discret = 10; break;
                             case 2: pg.discret = 100; break;
                         }
@@ -1571,7 +1571,8 @@ namespace PG_411_Configurator
         private void CalibDiap()
         {
             // Calibration is refused while the state log reports circuit, sensor or ADC errors.
-            if (logState.Document.Blocks.ToString().Contains("схемы") | logState.Document.Blocks.ToString().Contains("сенсора") | logState.Document.Blocks.ToString().Contains("АЦП"))
+            string log = new System.Windows.Documents.TextRange(logState.Document.ContentStart, logState.Document.ContentEnd).Text;
+            if (log.Contains("схемы") | log.Contains("сенсора") | log.Contains("АЦП"))
             {
                 MessageBox.Show("При данных ошибках выполнять калибровку запрещено", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
             }
