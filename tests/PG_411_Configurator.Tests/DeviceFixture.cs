@@ -82,5 +82,15 @@ namespace PG_411_Configurator.Tests
             device.Registers[5] = firmware;
             Assert.True(pg.Identification(), pg.message);
         }
+
+        /// <summary>
+        /// The full read that follows connecting.
+        /// </summary>
+        protected void ReadAll()
+        {
+            string[] statusList = new string[16];
+            string[] errorList = new string[16];
+            Assert.True(pg.ReadAll(ref statusList, ref errorList));
+        }
     }
 }

@@ -106,9 +106,7 @@ namespace PG_411_Configurator.Tests
         {
             FillDevice();
             Connect(0x0407);
-            string[] statusList = new string[16];
-            string[] errorList = new string[16];
-            Assert.True(pg.ReadAll(ref statusList, ref errorList));
+            ReadAll();
 
             device.Status = 1;
             device.Registers[8] = 0;
@@ -117,8 +115,8 @@ namespace PG_411_Configurator.Tests
             device.Registers[0x19] = 0xFFFB;
             device.Registers[0x28] = 75;
             device.Registers[0x29] = 370;
-            statusList = new string[16];
-            errorList = new string[16];
+            string[] statusList = new string[16];
+            string[] errorList = new string[16];
             Assert.True(pg.ReadInput(ref statusList, ref errorList));
 
             Assert.Equal("Превышение порога", statusList[0]);
@@ -136,9 +134,7 @@ namespace PG_411_Configurator.Tests
         {
             FillDevice();
             Connect(0x0407);
-            string[] statusList = new string[16];
-            string[] errorList = new string[16];
-            Assert.True(pg.ReadAll(ref statusList, ref errorList));
+            ReadAll();
 
             // As sfd_FileOk writes the file and ODiag_FileOk reads it.
             XmlSerializer formatter = new XmlSerializer(typeof(PG_411));

@@ -29,9 +29,7 @@ namespace PG_411_Configurator.Tests
             r[0x17] = 3850;
             r[0x18] = 1999;
             Connect(firmware);
-            string[] statusList = new string[16];
-            string[] errorList = new string[16];
-            Assert.True(pg.ReadAll(ref statusList, ref errorList));
+            ReadAll();
             device.Commands.Clear();
         }
 
