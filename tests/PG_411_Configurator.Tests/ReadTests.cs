@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Xml.Serialization;
 using PG_411_Configurator.HW;
@@ -11,36 +10,8 @@ namespace PG_411_Configurator.Tests
     /// </summary>
     public class ReadTests : DeviceTest
     {
-        static readonly DateTime clock = new DateTime(2024, 3, 15, 10, 30, 0);
-
         public ReadTests(DeviceFixture fixture) : base(fixture)
         {
-        }
-
-        /// <summary>
-        /// Fills the registers that ReadAll decodes.
-        /// </summary>
-        void FillDevice()
-        {
-            ushort[] r = device.Registers;
-            r[1] = 0x0001;
-            r[2] = 0x0002;
-            device.Status = 1 << 14 | 1 << 8;
-            r[8] = 1 << 3;
-            r[9] = 125;
-            r[0x0C] = 0x4F43;
-            // Discreteness 0,1 and ppm.
-            r[0x0F] = 0x21;
-            r[0x13] = 0xFFF1;
-            uint seconds = (uint)(clock - new DateTime(1970, 1, 1)).TotalSeconds;
-            r[0x1C] = (ushort)(seconds >> 16);
-            r[0x1D] = (ushort)seconds;
-            r[0x25] = 15;
-            r[0x28] = 80;
-            r[0x29] = 3600;
-            r[0x3C] = 1000;
-            r[0x49] = 4321;
-            r[0x57] = 200;
         }
 
         [Theory]

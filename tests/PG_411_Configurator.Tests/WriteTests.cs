@@ -20,14 +20,7 @@ namespace PG_411_Configurator.Tests
         /// </summary>
         void ConnectAndRead(ushort firmware)
         {
-            ushort[] r = device.Registers;
-            r[0x0C] = 0x4F43;
-            r[0x0F] = 0x21;
-            r[0x10] = 2801;
-            r[0x11] = 2000;
-            r[0x16] = 1020;
-            r[0x17] = 3850;
-            r[0x18] = 1999;
+            FillDevice();
             Connect(firmware);
             ReadAll();
             device.Commands.Clear();
