@@ -300,7 +300,7 @@ namespace PG_411_Configurator.HW
         {
             string[] str = new string[3];            
 
-            if(resp1 != 0xFFFF) str[0] = Convert.ToString(resp1, 16);
+            str[0] = Convert.ToString(resp1, 16);
             str[1] = Convert.ToString(resp2, 16);
             str[2] = Convert.ToString(resp3, 16);
 

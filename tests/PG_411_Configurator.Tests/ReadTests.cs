@@ -41,6 +41,14 @@ namespace PG_411_Configurator.Tests
             Assert.Equal("Не удалось подключить устройство.\nПрибор не отвечает", pg.message);
         }
 
+        [Fact]
+        public void Identification_ShowsMissingHardwareVersion()
+        {
+            device.Registers[3] = 0xFFFF;
+            Connect(0x0407);
+            Assert.Equal("Отсутствует", pg.version[0]);
+        }
+
         [Theory]
         [InlineData(0x0307, 80, "3,6", null)]
         [InlineData(0x0407, 15, "360", "80")]
