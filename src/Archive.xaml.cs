@@ -104,8 +104,10 @@ namespace PG_411_Configurator
 
             //Поток чтения
             archiveThread = new Thread(ArchiveThread);
-            // Foreground thread with an endless loop; CloseButton_Click aborts it before closing.
+            // Foreground thread with an endless loop; it is aborted when the window closes, by
+            // the close button or any other means.
             archiveThread.Start();
+            Closed += (s, e) => archiveThread.Abort();
         }
 
         /// <summary>
@@ -172,7 +174,7 @@ namespace PG_411_Configurator
             fullArchive.records = recordsList;
             // lastNumber is the largest ID, not the ID of the last record in list order.
             fullArchive.lastNumber = recordsList.OrderBy(x => x.ID).LastOrDefault().ID;
-            using (FileStream fs = new FileStream(fileName, FileMode.OpenOrCreate))
+            using (FileStream fs = new FileStream(fileName, FileMode.Create))
             {
                 formatter.Serialize(fs, fullArchive);
             }
@@ -455,14 +457,14 @@ namespace PG_411_Configurator
         private void ReadOnNumber()
         {
             this.Dispatcher.Invoke(() => { 
-                // Non-numeric text makes Convert.ToUInt32 throw FormatException.
-                if(!String.IsNullOrEmpty(cntStart.Text) && !String.IsNullOrEmpty(cntEnd.Text))
+                // Empty or non-numeric numbers, or an end below the start, get the "enter
+                // numbers" message.
+                if(UInt32.TryParse(cntStart.Text, out UInt32 start) && UInt32.TryParse(cntEnd.Text, out UInt32 end) && end >= start)
                 {
                     recordsList.Clear();
                     printText("Чтение по номеру");
                     UInt32[] Numbers = new UInt32[2];
-                    Numbers[0] = Convert.ToUInt32(cntStart.Text);
-                    UInt32 end = Convert.ToUInt32(cntEnd.Text);
+                    Numbers[0] = start;
                     //Если номер больше 70000
                     if (Numbers[0] > 69999 || end > 69999)
                     {
@@ -637,13 +639,12 @@ namespace PG_411_Configurator
                 openFileDialog.Filter = ".csv|*.csv";
                 if (openFileDialog.ShowDialog() == true)
                 {
-                    String[] recs = File.ReadAllLines(openFileDialog.FileName);
+                    String[] recs = File.ReadAllLines(openFileDialog.FileName, Encoding.Default);
                     for (int i = 1; i < recs.Length; i++)
                     {
                         String[] rec = recs[i].Split(';');
                         ArchiveRecord archiveRecord = new ArchiveRecord();
-                        // UInt16, so an ID above 65535 throws OverflowException.
-                        archiveRecord.ID = Convert.ToUInt16(rec[0]);
+                        archiveRecord.ID = Convert.ToUInt32(rec[0]);
                         // Date and number fields parse with the current culture, so the file reads
                         // back only under a culture matching the one that wrote it.
                         archiveRecord.Date = Convert.ToDateTime(rec[1]);
@@ -688,11 +689,11 @@ namespace PG_411_Configurator
                         rec += ";" + recordsList[i].Температура.ToString();
                         rec += ";" + recordsList[i].Ошибки.ToString();
                         rec += ";" + recordsList[i].Тип_записи;
-                        rec += ";" + recordsList[i].Концентрация.ToString();
+                        // A dot in the concentration becomes a comma, so 12.5 is written as 12,5;
+                        // the date keeps its dots.
+                        rec += ";" + recordsList[i].Концентрация.ToString().Replace(".", ",");
 
-                        // Every dot in the line becomes a comma, so a concentration of 12.5 is
-                        // written as 12,5.
-                        listRecords.Add(rec.Replace(".", ","));
+                        listRecords.Add(rec);
                     }
                     File.WriteAllLines(saveFileDialog.FileName, listRecords, Encoding.Default);
                     RefreshItemsSource();
@@ -768,9 +769,10 @@ namespace PG_411_Configurator
         /// <param name="e">Параметры</param>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            // An empty end number passes through so ReadOnNumber can show its "enter numbers"
-            // message. Otherwise the end must not exceed the count shown in CountArchiveLabel.
-            if (String.IsNullOrEmpty(cntEnd.Text) || Convert.ToUInt32(CountArchiveLabel.Content.ToString().Split(':')[1]) >= Convert.ToUInt32(cntEnd.Text))
+            // An empty or non-numeric end number passes through so ReadOnNumber can show its
+            // "enter numbers" message. Otherwise the end must not exceed the count shown in
+            // CountArchiveLabel.
+            if (!UInt32.TryParse(cntEnd.Text, out UInt32 end) || Convert.ToUInt32(CountArchiveLabel.Content.ToString().Split(':')[1]) >= end)
                 archive = "Number";
             else
                 MessageBox.Show("Записей в архиве: " + CountArchiveLabel.Content.ToString().Split(':')[1], "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);

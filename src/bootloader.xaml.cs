@@ -4,6 +4,7 @@ using System.IO.Ports;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Input;
 using Microsoft.Win32;
@@ -142,14 +143,19 @@ namespace PG_411_Configurator
         private void AppendText(RichTextBox box, string text, Brush brush)
         {
             box.SelectionBrush = brush;
-            box.AppendText(text);
-            box.Foreground = brush; 
+            // Colour and weight apply to the appended text only.
+            TextRange range = new TextRange(box.Document.ContentEnd, box.Document.ContentEnd);
+            range.Text = text;
+            range.ApplyPropertyValue(TextElement.ForegroundProperty, brush);
+            range.ApplyPropertyValue(TextElement.FontWeightProperty, FontWeights.Normal);
         }
         private void AppendText(RichTextBox box, string text, Brush brush, FontWeight FontWeight)
         {
             box.SelectionBrush = brush;
-            box.FontWeight = FontWeight;
-            box.AppendText(text);
+            TextRange range = new TextRange(box.Document.ContentEnd, box.Document.ContentEnd);
+            range.Text = text;
+            range.ApplyPropertyValue(TextElement.ForegroundProperty, brush);
+            range.ApplyPropertyValue(TextElement.FontWeightProperty, FontWeight);
             box.SelectionBrush = brush; 
         }
 
@@ -184,6 +190,7 @@ namespace PG_411_Configurator
                         btnResetMC.IsEnabled = false;
                         btnStartBootMode.IsEnabled = false;
                         btnStop.IsEnabled = true;
+                        btnContinue.IsEnabled = false;
                         break;
                     }
                 case 3:
@@ -335,8 +342,10 @@ namespace PG_411_Configurator
                         else pack_count = (int)PacketsInPage_byAddressFF - 1;
                     }
 
-                    int LineLength = flash_data_str.IndexOf('\r', iter) + 2 - iter;
-                    string tmpStr = flash_data_str.Substring(iter + 1, LineLength - 3);
+                    // A line ends with LF or CR LF; the last one may have no end.
+                    int LineEnd = flash_data_str.IndexOf('\n', iter);
+                    int LineLength = (LineEnd == -1 ? flash_data_str.Length : LineEnd + 1) - iter;
+                    string tmpStr = flash_data_str.Substring(iter + 1, LineLength - 1).TrimEnd('\r', '\n');
                     byte[] ReceivedNoHexArr = ConvertHexStringToByteArray(0, tmpStr, 0);
                     HexStrStruct StrStruct = new HexStrStruct()
                     {
@@ -581,7 +590,8 @@ namespace PG_411_Configurator
         {
             BgWorker_communication.CancelAsync();
             pathFirmware = tBoxFile.Text;
-            SwitchMode(1);
+            // While the worker is still finishing, RunWorkerCompleted switches the mode.
+            if (!BgWorker_communication.IsBusy) SwitchMode(1);
         }
 
         void BgWorker_communication_DoWork(object sender, DoWorkEventArgs e)
@@ -700,7 +710,7 @@ namespace PG_411_Configurator
 
                         if (Device.SendCmd(cmd_make_flash_crc, 3000) == Device.OperationResult.Fail)
                         {
-                            return;
+                            Result_Out(Device.OperationResult.Fail);
                         }
                         else
                         {
@@ -743,6 +753,7 @@ namespace PG_411_Configurator
                         Result_Out(Device.OperationResult.Cancelled);
                         Device.SendCmd(cmd_reset_mc);
                         btnContinue.IsEnabled = true;
+                        SwitchMode(1);
                         break;
                     }
             }
@@ -989,6 +1000,7 @@ namespace PG_411_Configurator
                     if (!GetInfo())
                     {
                         SwitchMode(1);
+                        timerCheckComPort.Start();
                     }
                     else
                     {
@@ -1004,12 +1016,14 @@ namespace PG_411_Configurator
                             MessageBox.Show(exc.Message);
                             SwitchMode(1);
                             Result_Out(Device.OperationResult.Fail);
+                            timerCheckComPort.Start();
                             return;
                         }
 
                         if (CheckHexFile() != 0)
                         {
                             SwitchMode(1);
+                            timerCheckComPort.Start();
                         }
                         else
                         {
@@ -1017,6 +1031,7 @@ namespace PG_411_Configurator
                             {
                                 Result_Out(Device.OperationResult.Fail);
                                 SwitchMode(1);
+                                timerCheckComPort.Start();
                                 return;
                             }
 
@@ -1026,6 +1041,7 @@ namespace PG_411_Configurator
                                 if (Device.SendCmd(cmd_erase_flash, 2000) == Device.OperationResult.Fail)
                                 {
                                     SwitchMode(1);
+                                    timerCheckComPort.Start();
                                     return;
                                 }
                             }
@@ -1033,6 +1049,8 @@ namespace PG_411_Configurator
                             AppendText(richTextBoxOutput, "\rWriting flash ... ", color_PC);
                             SwitchMode(2);
                             timerWritingFlash.Start();
+                            // A new write starts from the first page; btnContinue keeps the count.
+                            PagesWrittenCounter = 0;
                             BgWorker_communication.RunWorkerAsync();
                         }
                     }
