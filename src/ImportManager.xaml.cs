@@ -177,171 +177,180 @@ namespace PG_411_Configurator
                 // between later steps.
                 System.Threading.Thread.Sleep(200);
 
-                this.Dispatcher.Invoke(() =>
+                // A value from the file that does not fit its register stops the writes; service
+                // mode is still left below.
+                try
                 {
-                    if (checkboxACP0.IsChecked == true)
+                    this.Dispatcher.Invoke(() =>
                     {
-                        progressBar.Value++;
-                        mainWindow.pg.WriteACP0();
-                    }
-                });
-                System.Threading.Thread.Sleep(200);
-
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (checkboxACPDiap.IsChecked == true)
-                    {
-                        mainWindow.pg.WriteACPDiap();
-                        progressBar.Value++;
-                    }
-                });
-                System.Threading.Thread.Sleep(200);
-
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (checkboxDeadZone.IsChecked == true)
-                    {
-                        mainWindow.pg.WriteDeadZone();
-                        progressBar.Value++;
-                    }
-                });
-                System.Threading.Thread.Sleep(200);
-
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (checkboxDiap.IsChecked == true)
-                    {
-                        mainWindow.pg.WriteDiap();
-                        progressBar.Value++;
-                    }
-                });
-                System.Threading.Thread.Sleep(200);
-
-                this.Dispatcher.Invoke(() =>
-                {
-                    // WriteEdIzmAndDiscret writes units and discreteness together. With both boxes
-                    // ticked it is called once and the bar moves by 2, one step per box. With only
-                    // one ticked it is called once and the bar moves by 1.
-                    if (checkboxDiscret.IsChecked == true && checkboxEdIzm.IsChecked == true)
-                    {
-                        mainWindow.pg.WriteEdIzmAndDiscret();
-                        progressBar.Value += 2;
-                    }
-                    else
-                    {
-                        if (checkboxDiscret.IsChecked == true)
+                        if (checkboxACP0.IsChecked == true)
                         {
-                            mainWindow.pg.WriteEdIzmAndDiscret();
+                            progressBar.Value++;
+                            mainWindow.pg.WriteACP0();
+                        }
+                    });
+                    System.Threading.Thread.Sleep(200);
+
+                    this.Dispatcher.Invoke(() =>
+                    {
+                        if (checkboxACPDiap.IsChecked == true)
+                        {
+                            mainWindow.pg.WriteACPDiap();
                             progressBar.Value++;
                         }
-                        if (checkboxEdIzm.IsChecked == true)
+                    });
+                    System.Threading.Thread.Sleep(200);
+
+                    this.Dispatcher.Invoke(() =>
+                    {
+                        if (checkboxDeadZone.IsChecked == true)
                         {
-                            mainWindow.pg.WriteEdIzmAndDiscret();
+                            mainWindow.pg.WriteDeadZone();
                             progressBar.Value++;
                         }
-                    }
+                    });
+                    System.Threading.Thread.Sleep(200);
 
-                });
-                System.Threading.Thread.Sleep(200);
-
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (checkboxFormula.IsChecked == true)
+                    this.Dispatcher.Invoke(() =>
                     {
-                        mainWindow.pg.WriteFormula();
-                        progressBar.Value++;
-                    }
+                        if (checkboxDiap.IsChecked == true)
+                        {
+                            mainWindow.pg.WriteDiap();
+                            progressBar.Value++;
+                        }
+                    });
+                    System.Threading.Thread.Sleep(200);
 
-                });
-                System.Threading.Thread.Sleep(200);
-
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (checkBoxHyst.IsChecked == true)
+                    this.Dispatcher.Invoke(() =>
                     {
-                        mainWindow.pg.WriteHysteresis();
-                        progressBar.Value++;
-                    }
+                        // WriteEdIzmAndDiscret writes units and discreteness together. With both boxes
+                        // ticked it is called once and the bar moves by 2, one step per box. With only
+                        // one ticked it is called once and the bar moves by 1.
+                        if (checkboxDiscret.IsChecked == true && checkboxEdIzm.IsChecked == true)
+                        {
+                            mainWindow.pg.WriteEdIzmAndDiscret();
+                            progressBar.Value += 2;
+                        }
+                        else
+                        {
+                            if (checkboxDiscret.IsChecked == true)
+                            {
+                                mainWindow.pg.WriteEdIzmAndDiscret();
+                                progressBar.Value++;
+                            }
+                            if (checkboxEdIzm.IsChecked == true)
+                            {
+                                mainWindow.pg.WriteEdIzmAndDiscret();
+                                progressBar.Value++;
+                            }
+                        }
 
-                });
-                System.Threading.Thread.Sleep(200);
+                    });
+                    System.Threading.Thread.Sleep(200);
 
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (checkboxPeriodArchive.IsChecked == true)
+                    this.Dispatcher.Invoke(() =>
                     {
-                        mainWindow.pg.WritePeriodArchive();
-                        progressBar.Value++;
-                    }
+                        if (checkboxFormula.IsChecked == true)
+                        {
+                            mainWindow.pg.WriteFormula();
+                            progressBar.Value++;
+                        }
 
-                });
-                System.Threading.Thread.Sleep(200);
+                    });
+                    System.Threading.Thread.Sleep(200);
 
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (checkboxSerialNumber.IsChecked == true)
+                    this.Dispatcher.Invoke(() =>
                     {
-                        mainWindow.pg.WriteDeviceNumber();
-                        progressBar.Value++;
-                    }
+                        if (checkBoxHyst.IsChecked == true)
+                        {
+                            mainWindow.pg.WriteHysteresis();
+                            progressBar.Value++;
+                        }
 
-                });
-                System.Threading.Thread.Sleep(200);
+                    });
+                    System.Threading.Thread.Sleep(200);
 
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (checkboxThreshhold1.IsChecked == true)
+                    this.Dispatcher.Invoke(() =>
                     {
-                        mainWindow.pg.WritePorog1();
-                        progressBar.Value++;
-                    }
+                        if (checkboxPeriodArchive.IsChecked == true)
+                        {
+                            mainWindow.pg.WritePeriodArchive();
+                            progressBar.Value++;
+                        }
 
-                });
-                System.Threading.Thread.Sleep(200);
+                    });
+                    System.Threading.Thread.Sleep(200);
 
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (checkboxThreshhold2.IsChecked == true)
+                    this.Dispatcher.Invoke(() =>
                     {
-                        mainWindow.pg.WritePorog2();
-                        progressBar.Value++;
-                    }
+                        if (checkboxSerialNumber.IsChecked == true)
+                        {
+                            mainWindow.pg.WriteDeviceNumber();
+                            progressBar.Value++;
+                        }
 
-                });
-                System.Threading.Thread.Sleep(200);
+                    });
+                    System.Threading.Thread.Sleep(200);
 
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (checkboxThreshhold3.IsChecked == true)
+                    this.Dispatcher.Invoke(() =>
                     {
-                        mainWindow.pg.WritePorog3();
-                        progressBar.Value++;
-                    }
+                        if (checkboxThreshhold1.IsChecked == true)
+                        {
+                            mainWindow.pg.WritePorog1();
+                            progressBar.Value++;
+                        }
 
-                });
-                System.Threading.Thread.Sleep(200);
+                    });
+                    System.Threading.Thread.Sleep(200);
 
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (checkboxMolar.IsChecked == true)
+                    this.Dispatcher.Invoke(() =>
                     {
-                        mainWindow.pg.WriteMolar();
-                        progressBar.Value++;
-                    }
+                        if (checkboxThreshhold2.IsChecked == true)
+                        {
+                            mainWindow.pg.WritePorog2();
+                            progressBar.Value++;
+                        }
 
-                });
-                System.Threading.Thread.Sleep(200);
+                    });
+                    System.Threading.Thread.Sleep(200);
 
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (checkboxConcCalib.IsChecked == true)
+                    this.Dispatcher.Invoke(() =>
                     {
-                        mainWindow.pg.WriteConcCalib();
-                        progressBar.Value++;
-                    }
+                        if (checkboxThreshhold3.IsChecked == true)
+                        {
+                            mainWindow.pg.WritePorog3();
+                            progressBar.Value++;
+                        }
 
-                });
-                System.Threading.Thread.Sleep(200);
+                    });
+                    System.Threading.Thread.Sleep(200);
+
+                    this.Dispatcher.Invoke(() =>
+                    {
+                        if (checkboxMolar.IsChecked == true)
+                        {
+                            mainWindow.pg.WriteMolar();
+                            progressBar.Value++;
+                        }
+
+                    });
+                    System.Threading.Thread.Sleep(200);
+
+                    this.Dispatcher.Invoke(() =>
+                    {
+                        if (checkboxConcCalib.IsChecked == true)
+                        {
+                            mainWindow.pg.WriteConcCalib();
+                            progressBar.Value++;
+                        }
+
+                    });
+                    System.Threading.Thread.Sleep(200);
+                }
+                catch (System.FormatException ex)
+                {
+                    this.Dispatcher.Invoke(() => MessageBox.Show(ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error));
+                }
 
                 // Runs even when no box was ticked, so service mode is always left after being
                 // entered.
@@ -465,6 +474,12 @@ namespace PG_411_Configurator
                         progressBar.Value++;
                     }
 
+                });
+
+                this.Dispatcher.Invoke(() =>
+                {
+                    if (checkboxMolar.IsChecked == true) progressBar.Value++;
+                    if (checkboxConcCalib.IsChecked == true) progressBar.Value++;
                 });
 
             }

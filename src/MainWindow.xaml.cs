@@ -688,20 +688,22 @@ namespace PG_411_Configurator
             // The 200 ms sleeps below therefore block the window.
             this.Dispatcher.Invoke(() =>
             {
-                // Every parameter box must hold text before any parsing.
-                if (!string.IsNullOrEmpty(tbPorog1.Text) && !string.IsNullOrEmpty(tbPorog2.Text) &&
-                    !string.IsNullOrEmpty(tbPorog3.Text) && !string.IsNullOrEmpty(tbConcCal.Text) &&
-                    !string.IsNullOrEmpty(tbDeathZone.Text) && !string.IsNullOrEmpty(DayCalibTxt.Text))
+                // Every parameter box must hold a number before any parsing; a dot or a lone comma
+                // gets the same message as an empty box.
+                if (double.TryParse(tbPorog1.Text, out _) && double.TryParse(tbPorog2.Text, out _) &&
+                    double.TryParse(tbPorog3.Text, out _) && double.TryParse(tbConcCal.Text, out _) &&
+                    double.TryParse(tbDeathZone.Text, out _) && !string.IsNullOrEmpty(DayCalibTxt.Text))
                 {
                     // The dead zone must stay under 5 % of the measuring range. A range of 100
                     // accepts a dead zone below 5.
                     if (Convert.ToDouble(tbDeathZone.Text) < (Convert.ToDouble(tbDiapRW.Text) * 0.05))
                     {
-                        if (Convert.ToDouble(tbPorog1.Text) != 0 | Convert.ToDouble(tbPorog2.Text) != 0 |
+                        // A threshold at 0 is left out of the order check.
+                        if (Convert.ToDouble(tbPorog1.Text) == 0 | Convert.ToDouble(tbPorog2.Text) == 0 |
                             Convert.ToDouble(tbPorog1.Text) <= Convert.ToDouble(tbPorog2.Text) |
                             (Convert.ToDouble(tbPorog1.Text) == 0 && Convert.ToDouble(tbPorog2.Text) == 0))
                         {
-                            if (Convert.ToDouble(tbPorog2.Text) != 0 | Convert.ToDouble(tbPorog3.Text) != 0 |
+                            if (Convert.ToDouble(tbPorog2.Text) == 0 | Convert.ToDouble(tbPorog3.Text) == 0 |
                             Convert.ToDouble(tbPorog2.Text) <= Convert.ToDouble(tbPorog3.Text) |
                             (Convert.ToDouble(tbPorog3.Text) == 0 && Convert.ToDouble(tbPorog2.Text) == 0))
                             {
@@ -756,7 +758,15 @@ namespace PG_411_Configurator
                                     // The 200 ms pause between device transactions used throughout
                                     // this class.
                                     Thread.Sleep(200);
-                                    if (pg.WriteConfiguration())
+                                    // A value that does not fit its register is refused like a
+                                    // failed write.
+                                    bool written = false;
+                                    try
+                                    {
+                                        written = pg.WriteConfiguration();
+                                    }
+                                    catch (FormatException) { }
+                                    if (written)
                                     {
                                         // Days to calibration are sent only when that box changed
                                         // since the last write.
@@ -804,14 +814,17 @@ namespace PG_411_Configurator
                                         else Application.Current.Dispatcher.Invoke(() =>
                                             MessageBox.Show("Параметры записаны успешно!"));
                                     }
-                                    else Application.Current.Dispatcher.Invoke(() =>
-                                        MessageBox.Show("Не удалось записать параметры.\n" + modbus.modbusStatus, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error));
+                                    else
+                                    {
+                                        Application.Current.Dispatcher.Invoke(() =>
+                                            MessageBox.Show("Не удалось записать параметры.\n" + modbus.modbusStatus, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error));
+                                        // The device did not take the configuration.
+                                        ret = false;
+                                    }
                                     // Pause before leaving service mode.
                                     Thread.Sleep(200);
                                     // Service mode is left once the write sequence has run.
                                     pg.ExitService();
-                                    // Reached after the write sequence.
-                                    ret = true;
                                 }
                             }
                             else Application.Current.Dispatcher.Invoke(() =>
@@ -1066,6 +1079,12 @@ namespace PG_411_Configurator
                             ReadConfiguration();
                         }
                         break;
+                    // Span calibration from the buttons outside the CalibDiap window, run from the
+                    // loop so that polling does not share the port with it.
+                    case "CalibDiapDirect":
+                        Application.Current.Dispatcher.Invoke(() => CalibDiap());
+                        action = "ReadInput";
+                        break;
                     case "Calib0":
                         // Calib0 runs on the UI thread because it may show confirmation boxes. It
                         // sets the next action itself on every path.
@@ -1109,11 +1128,14 @@ namespace PG_411_Configurator
                     case "OpenConfig":
                         if (demoMode) action = "ReadDemo";
                         else action = "ReadInput";
-                        // The open dialog is shown from the loop.
-                        OpenFileDialog ODiag = new OpenFileDialog();
-                        ODiag.Filter = "*.cfxml|*.cfxml";
-                        ODiag.FileOk += new System.ComponentModel.CancelEventHandler(ODiag_FileOk);
-                        ODiag.ShowDialog();
+                        // The dialog runs on the UI thread, as for SaveConfig.
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            OpenFileDialog ODiag = new OpenFileDialog();
+                            ODiag.Filter = "*.cfxml|*.cfxml";
+                            ODiag.FileOk += new System.ComponentModel.CancelEventHandler(ODiag_FileOk);
+                            ODiag.ShowDialog();
+                        });
                         break;
                     // Re-reads only the configuration registers, then resumes polling.
                     case "ReadConfiguration":
@@ -1444,18 +1466,24 @@ namespace PG_411_Configurator
                         else pg.porogs[1] = tbPorog2.Text.Replace(".", ".");
                         if (cbSignalPorog3.SelectedIndex == 1) pg.porogs[2] = "-" + tbPorog3.Text.Replace(".", ".");
                         else pg.porogs[2] = tbPorog3.Text.Replace(".", ".");
-                        // The ADC points are parsed as short integers.
-                        pg.acp[0] = Convert.ToInt16(tbADC0.Text);
-                        pg.acp[1] = Convert.ToInt16(tbADCD.Text);
-                        // The configuration is persisted with pg.Save only after
-                        // WriteConfiguration succeeds.
-                        if (pg.WriteConfiguration())
+                        // An empty box or a value that does not fit its register lands in the
+                        // catch, like the serial number above.
+                        try
                         {
-                            Thread.Sleep(200);
-                            // Saves to the device only after a successful configuration write.
-                            pg.Save();
+                            // The ADC points are parsed as short integers.
+                            pg.acp[0] = Convert.ToInt16(tbADC0.Text);
+                            pg.acp[1] = Convert.ToInt16(tbADCD.Text);
+                            // The configuration is persisted with pg.Save only after
+                            // WriteConfiguration succeeds.
+                            if (pg.WriteConfiguration())
+                            {
+                                Thread.Sleep(200);
+                                // Saves to the device only after a successful configuration write.
+                                pg.Save();
+                            }
+                            else message += "\nконфигурацию";
                         }
-                        else message += "\nконфигурацию";
+                        catch { message += "\nконфигурацию"; }
                         Thread.Sleep(200);
                     }
                     // Days to calibration group.
@@ -1463,9 +1491,13 @@ namespace PG_411_Configurator
                     {
                         // Cleared before the attempt.
                         write[2] = false;
-                        // The day count is parsed as ushort.
-                        pg.day_pover = Convert.ToUInt16(DayCalibTxt.Text);
-                        if (!pg.WriteDayPover()) message += "\nдней до калибровки";
+                        try
+                        {
+                            // The day count is parsed as ushort.
+                            pg.day_pover = Convert.ToUInt16(DayCalibTxt.Text);
+                            if (!pg.WriteDayPover()) message += "\nдней до калибровки";
+                        }
+                        catch { message += "\nдней до калибровки"; }
                         Thread.Sleep(200);
                     }
                     // Archive period group.
@@ -1473,9 +1505,13 @@ namespace PG_411_Configurator
                     {
                         // Cleared before the attempt.
                         write[3] = false;
-                        // Archive period from PeriodTxt, at most five digits.
-                        pg.period_archive = Convert.ToUInt16(PeriodTxt.Text);
-                        if (!pg.WritePeriodArchive()) message += "\nпериодичность записи в архив";
+                        try
+                        {
+                            // Archive period from PeriodTxt, at most five digits.
+                            pg.period_archive = Convert.ToUInt16(PeriodTxt.Text);
+                            if (!pg.WritePeriodArchive()) message += "\nпериодичность записи в архив";
+                        }
+                        catch { message += "\nпериодичность записи в архив"; }
                         Thread.Sleep(200);
                     }
                     // Hysteresis group.
@@ -1485,7 +1521,11 @@ namespace PG_411_Configurator
                         write[4] = false;
                         // Hysteresis is sent as typed.
                         pg.hysteresis = HystTxt.Text;
-                        if (!pg.WriteHysteresis()) message += "\nгистерезис";
+                        try
+                        {
+                            if (!pg.WriteHysteresis()) message += "\nгистерезис";
+                        }
+                        catch { message += "\nгистерезис"; }
                         Thread.Sleep(200);
                     }
                     // Password group.
@@ -1493,9 +1533,13 @@ namespace PG_411_Configurator
                     {
                         // Cleared before the attempt.
                         write[5] = false;
-                        // Password from PasswordTxt, at most five digits.
-                        pg.password = Convert.ToUInt16(PasswordTxt.Text);
-                        if (!pg.WritePassword()) message += "\nпароль калибровки";
+                        try
+                        {
+                            // Password from PasswordTxt, at most five digits.
+                            pg.password = Convert.ToUInt16(PasswordTxt.Text);
+                            if (!pg.WritePassword()) message += "\nпароль калибровки";
+                        }
+                        catch { message += "\nпароль калибровки"; }
                         Thread.Sleep(200);
                     }
                     // Auto zero calibration group.
@@ -1543,8 +1587,12 @@ namespace PG_411_Configurator
                         write[8] = false;
                         // Full battery capacity in mAh, taken as typed.
                         pg.fullEmkostAKB = emkostTb.Text;
-                        // Capacity write.
-                        if (!pg.WriteEmkost()) message += "\nполная емкость батарейки";
+                        try
+                        {
+                            // Capacity write.
+                            if (!pg.WriteEmkost()) message += "\nполная емкость батарейки";
+                        }
+                        catch { message += "\nполная емкость батарейки"; }
                         Thread.Sleep(200);
                     }
 
@@ -1617,8 +1665,8 @@ namespace PG_411_Configurator
                 // Runs whether or not entering service mode succeeded.
                 pg.ExitService();
             }
-            // Reached directly from the button handlers outside demo mode, so the whole
-            // calibration runs on the UI thread with the window blocked.
+            // Reached from the loop's "CalibDiapDirect" step; the whole calibration runs on the UI
+            // thread with the window blocked.
             readLabel.Visibility = Visibility.Hidden;
         }
 
@@ -1772,8 +1820,9 @@ namespace PG_411_Configurator
                 if (!tbDiapRW.IsReadOnly)
                 {
                     char a = Convert.ToChar(e.Text);
+                    int i = tbDiapRW.Text.Length;
                     // Counts the digits on both sides of the comma for the five-digit limit.
-                    int i = tbDiapRW.Text.Split(',')[0].Length + tbDiapRW.Text.Split(',')[1].Length;
+                    if (tbDiapRW.Text.Contains(",")) i = tbDiapRW.Text.Split(',')[0].Length + tbDiapRW.Text.Split(',')[1].Length;
                     if ((!(a > 47 && a < 58 || a == 8 || a == 44 || a == 46)) || (tbDiapRW.Text.Contains(",") && e.Text == ",") || i > 4)
                     {
                         // Blocks the character.
@@ -2765,8 +2814,8 @@ namespace PG_411_Configurator
                 {
                     readLabel.Content = "Калибруем...";
                     readLabel.Visibility = Visibility.Visible;
-                    // Runs the calibration directly outside demo mode.
-                    if (!demoMode) this.CalibDiap();
+                    // Outside demo mode the loop runs the calibration.
+                    if (!demoMode) action = "CalibDiapDirect";
                     else action = "CalibDiap";
                 }
             }
@@ -2788,7 +2837,7 @@ namespace PG_411_Configurator
                 if (serviceMode | a == MessageBoxResult.Yes)
                 {
                     // O2 zero calibration in ambient air writes 20,9 through CalibDiap.
-                    if (!demoMode) this.CalibDiap();
+                    if (!demoMode) action = "CalibDiapDirect";
                     else action = "CalibDiap";
                 }
                 else readLabel.Visibility = Visibility.Hidden;

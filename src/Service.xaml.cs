@@ -58,6 +58,10 @@ namespace PG_411_Configurator
 
             serviceThread = new Thread(ServiceThread);
             serviceThread.Start();
+            // The endless thread ends with the window, however it is closed.
+            Closed += (s, e) => serviceThread.Abort();
+            // The status label stays for a second.
+            timer.Interval = TimeSpan.FromSeconds(1);
             timer.Tick += Timer_Tick;
         }
 
@@ -104,7 +108,8 @@ namespace PG_411_Configurator
                             writeLbl.Visibility = Visibility.Hidden;
                         }));
 
-                        action = "ReadTemp";
+                        // A click made meanwhile keeps its command.
+                        Interlocked.CompareExchange(ref action, "ReadTemp", "WriteTemp");
 
                         break;
                     case "ReadTemp":
@@ -145,7 +150,7 @@ namespace PG_411_Configurator
                             writeLbl.Visibility = Visibility.Hidden;
                         }));
 
-                        action = "";
+                        Interlocked.CompareExchange(ref action, "", "ReadTemp");
                         break;
                     case "WriteLinear":
 
@@ -187,7 +192,7 @@ namespace PG_411_Configurator
                             writeLbl.Visibility = Visibility.Hidden;
                         }));
 
-                        action = "ReadLinear";
+                        Interlocked.CompareExchange(ref action, "ReadLinear", "WriteLinear");
 
                         break;
                     case "ReadLinear":
@@ -228,7 +233,7 @@ namespace PG_411_Configurator
                             writeLbl.Visibility = Visibility.Hidden;
                         }));
 
-                        action = "";
+                        Interlocked.CompareExchange(ref action, "", "ReadLinear");
 
                         break;
                 }
@@ -237,7 +242,6 @@ namespace PG_411_Configurator
 
         private void Timer_Tick(object sender, EventArgs e)
         {
-            Thread.Sleep(1000);
             statusLinearLbl.Visibility = Visibility.Hidden;
             statusTempLbl.Visibility = Visibility.Hidden;
             timer.Stop();

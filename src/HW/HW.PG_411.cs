@@ -316,9 +316,9 @@ namespace PG_411_Configurator.HW
             {
                 //Разделяем пополам строку
                 string[] str1 = new string[2];
-                // A three-digit hex string gets one leading zero, so that the first two digits are
-                // the high byte: 0x104 becomes "0104".
-                if (version.Length < 4)
+                // A shorter hex string gets leading zeros up to four digits, so that the first two
+                // digits are the high byte: 0x104 becomes "0104" and 0x5 "0005".
+                while (version.Length < 4)
                 {
                     version = "0" + version;
                 }
@@ -885,11 +885,11 @@ namespace PG_411_Configurator.HW
             // then ACP 0 and ACP D.
             if (modbus.SendFc3Ushort(modbus_address, RegAddr_Conc_Calib, 13, ref response))
             {
-                conc_calib = ConvertReadWithDiscret(response[0], discret);
                 ConvertReadFormula(response[1], response[2], response[3], ref formula);
-                // discret is updated here, so the range, dead zone and thresholds below are scaled
-                // with the new value.
+                // discret is updated here, so the calibration concentration, range, dead zone and
+                // thresholds below are scaled with the new value.
                 ConvertReadEdIzmAndDiscret(response[4], ref discret, ref unit); //конвертирование ед. изм и дискретности
+                conc_calib = ConvertReadWithDiscret(response[0], discret);
                 // Molar mass is always shown with two decimals, whatever the discreteness.
                 molar = ConvertReadWithDiscret(response[5], 100); 
                 diap_izm = ConvertReadWithDiscret(response[6], discret);
@@ -930,9 +930,9 @@ namespace PG_411_Configurator.HW
         public bool ReadAll(ref string[] statusList, ref string[] errorList)
         {
             response = new ushort[50];
-            // This reads registers 0x01 to 0x30 in one request, so response[i] holds register i +
+            // This reads registers 0x01 to 0x31 in one request, so response[i] holds register i +
             // 1. For example, response[14] is register 0x0F and response[35] is register 0x24.
-            if (modbus.SendFc3Ushort(modbus_address, RegAddr_SN_HI, 48, ref response)) // с 1 по 48
+            if (modbus.SendFc3Ushort(modbus_address, RegAddr_SN_HI, 49, ref response)) // с 1 по 49
             {
                 device_number = ConvertUINT32(response[0], response[1]);
                 ConvertReadVersion(response[2], response[3], response[4]);
@@ -1105,8 +1105,8 @@ namespace PG_411_Configurator.HW
             try
             {
                 // The value is scaled by joining its digits around a comma, so the decimal
-                // separator must be ','. "12,5" at discreteness 10 gives 125, and "7" at
-                // discreteness 100 gives 700.
+                // separator must be ','. "12,5" at discreteness 10 gives 125, "7" at
+                // discreteness 100 gives 700 and "1,5" gives 150.
                 if (disc != 1)
                 {
                     string[] str = new string[2];
@@ -1120,7 +1120,7 @@ namespace PG_411_Configurator.HW
                     }
                     else
                     {
-                        if (str[1].Length < 2 && str[0].Length > 3)
+                        if (str[1].Length < 2 && disc == 100)
                             resp = (UInt16)Convert.ToInt16(str[0] + str[1] + "0");
                         else
                             resp = (UInt16)Convert.ToInt16(str[0] + str[1]);
@@ -1130,14 +1130,14 @@ namespace PG_411_Configurator.HW
                 {
                     // Parsing goes through Int16, so negative values are stored in two's
                     // complement. "-1,5" at discreteness 10 becomes 0xFFF1, which
-                    // ConvertReadWithDiscretPorogs reads back as -1.5. Text that does not parse,
-                    // or that falls outside -32768 to 32767, returns 0.
+                    // ConvertReadWithDiscretPorogs reads back as -1.5.
                     resp = (UInt16)Convert.ToInt16(data);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                // Text that does not parse, or that falls outside -32768 to 32767, is not written.
+                throw new FormatException("Недопустимое значение: " + data, ex);
             }
             return resp;
         }
@@ -1687,6 +1687,8 @@ namespace PG_411_Configurator.HW
                 if (!modbus.SendFc6(modbus_address, RegAddr_ProcentAKB, 0xBA7C))
                     return false;
             }
+            else
+                return false;
             Thread.Sleep(200);
             ExitService();
             return true;
@@ -1716,6 +1718,8 @@ namespace PG_411_Configurator.HW
                 if (!modbus.SendFc6(modbus_address, RegAddr_Status, 0xBA7C))
                     return false;
             }
+            else
+                return false;
             Thread.Sleep(200);
             ExitService();
             return true;
@@ -1972,27 +1976,35 @@ namespace PG_411_Configurator.HW
             OpenPortArchive(portName);
             byte[] buff = command.ToArray();
             Thread.Sleep(300);
-            //Отсылаем
-            serialPort.Write(buff, 0, buff.Length);
-
-            Thread.Sleep(100);
-            // BytesToRead is never negative, so the loop ends only when ReadByte throws: after 300
-            // ms with no byte (ReadTimeout), or when the port fails. Everything received is
-            // appended to buffer, which is not cleared here.
-            while (serialPort.BytesToRead > -1)
+            try
             {
-                try
+                //Отсылаем
+                serialPort.Write(buff, 0, buff.Length);
+
+                Thread.Sleep(100);
+                // BytesToRead is never negative, so the loop ends only when ReadByte throws: after
+                // 300 ms with no byte (ReadTimeout), or when the port fails. Everything received
+                // is appended to buffer, which is not cleared here.
+                while (serialPort.BytesToRead > -1)
                 {
-                    buffer.Add(((byte)serialPort.ReadByte()));
-                }
-                catch
-                {
-                    break;
+                    try
+                    {
+                        buffer.Add(((byte)serialPort.ReadByte()));
+                    }
+                    catch
+                    {
+                        break;
+                    }
                 }
             }
+            catch (Exception)
+            {
+                // A port that did not open, or a write that timed out, leaves buffer as it was;
+                // the command is still cleared and the port closed below.
+            }
 
-            // command is cleared only after it is sent. The Read* and ExitArchive methods append
-            // to it, so it must be empty before they run.
+            // command is cleared after each attempt, sent or not. The Read* and ExitArchive
+            // methods append to it, so it must be empty before they run.
             command.Clear();
             ClosePortArchive();
         }

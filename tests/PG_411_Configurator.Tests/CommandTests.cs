@@ -83,6 +83,21 @@ namespace PG_411_Configurator.Tests
         }
 
         [Fact]
+        public void Archive_RecoversFromAPortThatDidNotOpen()
+        {
+            for (uint id = 1; id <= 2; id++) device.Records.Add(Record(id, 1700000000 + id));
+            string port = pg.portName;
+            pg.portName = port + "-missing";
+            pg.ReadArchiveAll();
+            Assert.Empty(pg.buffer);
+
+            // The failed request leaves nothing behind to spoil the next one.
+            pg.portName = port;
+            pg.ReadArchiveZapis(new uint[] { 2, 1 });
+            Assert.Equal(device.Records[1], pg.buffer);
+        }
+
+        [Fact]
         public void Modbus_ReportsEachFailureAndCountsIt()
         {
             Modbus modbus = MainWindow.modbus;

@@ -41,12 +41,14 @@ namespace PG_411_Configurator.Tests
             Assert.Equal("Не удалось подключить устройство.\nПрибор не отвечает", pg.message);
         }
 
-        [Fact]
-        public void Identification_ShowsMissingHardwareVersion()
+        [Theory]
+        [InlineData(0xFFFF, "Отсутствует")]
+        [InlineData(0x0005, "v.00.05")]
+        public void Identification_ShowsShortAndMissingHardwareVersions(ushort register, string version)
         {
-            device.Registers[3] = 0xFFFF;
+            device.Registers[3] = register;
             Connect(0x0407);
-            Assert.Equal("Отсутствует", pg.version[0]);
+            Assert.Equal(version, pg.version[0]);
         }
 
         [Theory]
@@ -55,6 +57,7 @@ namespace PG_411_Configurator.Tests
         public void ReadAll_DecodesEveryField(ushort firmware, ushort period, string voltage, string percent)
         {
             FillDevice();
+            device.Registers[0x31] = 3;
             Connect(firmware);
             string[] statusList = new string[16];
             string[] errorList = new string[16];
@@ -74,10 +77,21 @@ namespace PG_411_Configurator.Tests
             Assert.Equal(period, pg.period_archive);
             Assert.Equal(voltage, pg.voltage);
             Assert.Equal(percent, pg.procentAKB);
+            Assert.Equal(3u, pg.count_unread_archive);
             Assert.Equal(1000, pg.coef[0]);
             Assert.Equal(4321, pg.password);
             // The linearization table is read only for newer firmware.
             Assert.Equal(firmware == 0x0407 ? 200 : 0, pg.linear[0]);
+        }
+
+        [Fact]
+        public void ReadConfiguration_ScalesWithTheDiscretenessItReads()
+        {
+            FillDevice();
+            device.Registers[0x0B] = 500;
+            Connect(0x0407);
+            Assert.True(pg.ReadConfiguration());
+            Assert.Equal("50,0", pg.conc_calib);
         }
 
         [Fact]

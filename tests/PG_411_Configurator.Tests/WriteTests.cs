@@ -65,6 +65,19 @@ namespace PG_411_Configurator.Tests
             Assert.Equal("28,01", pg.molar);
         }
 
+        [Fact]
+        public void WriteThreshold_ScalesToTheDiscretenessAndRefusesBadText()
+        {
+            pg.discret = 100;
+            pg.porogs[0] = "1,5";
+            Assert.True(pg.WritePorog1());
+            Assert.Equal(150, device.Registers[0x13]);
+
+            pg.porogs[0] = "1.5";
+            Assert.Throws<FormatException>(() => pg.WritePorog1());
+            Assert.Equal(150, device.Registers[0x13]);
+        }
+
         [Theory]
         [InlineData(0x0307, 0x28)]
         [InlineData(0x0407, 0x25)]
