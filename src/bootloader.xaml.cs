@@ -142,16 +142,12 @@ namespace PG_411_Configurator
 
         private void AppendText(RichTextBox box, string text, Brush brush)
         {
-            box.SelectionBrush = brush;
-            // Colour and weight apply to the appended text only.
-            TextRange range = new TextRange(box.Document.ContentEnd, box.Document.ContentEnd);
-            range.Text = text;
-            range.ApplyPropertyValue(TextElement.ForegroundProperty, brush);
-            range.ApplyPropertyValue(TextElement.FontWeightProperty, FontWeights.Normal);
+            AppendText(box, text, brush, FontWeights.Normal);
         }
         private void AppendText(RichTextBox box, string text, Brush brush, FontWeight FontWeight)
         {
             box.SelectionBrush = brush;
+            // Colour and weight apply to the appended text only.
             TextRange range = new TextRange(box.Document.ContentEnd, box.Document.ContentEnd);
             range.Text = text;
             range.ApplyPropertyValue(TextElement.ForegroundProperty, brush);
