@@ -241,10 +241,8 @@ namespace PG_411_Configurator.HW
             switch (disc)
             {
                 case 1: str = Convert.ToString(data); break;
-                case 10: double data2 = (Convert.ToDouble(data) / 10.0); 
-                         str = data2.ToString("F1"); break;
-                case 100: double data3 = (Convert.ToDouble(data) / 100.0);
-                          str = data3.ToString("F2"); break;
+                case 10: str = (data / 10.0).ToString("F1"); break;
+                case 100: str = (data / 100.0).ToString("F2"); break;
             }
             return str;
         }
@@ -263,10 +261,8 @@ namespace PG_411_Configurator.HW
             switch (discret)
             {
                 case 1: str = Convert.ToString((short)data); break;
-                case 10: double data2 = (Convert.ToDouble((short)data) / 10.0);
-                         str = data2.ToString("F1"); break;
-                case 100: double data3 = (Convert.ToDouble((short)data) / 100.0);
-                          str = data3.ToString("F2"); break;
+                case 10: str = ((short)data / 10.0).ToString("F1"); break;
+                case 100: str = ((short)data / 100.0).ToString("F2"); break;
             }
             return str;
         }
@@ -353,8 +349,7 @@ namespace PG_411_Configurator.HW
 	    //bit.6 и bit.7 -зарезервировано
         void ConvertReadEdIzmAndDiscret(UInt16 resp, ref byte discr, ref string ed)
         {
-            byte[] buffer = new byte[8];
-            buffer = BitConverter.GetBytes(resp);
+            byte[] buffer = BitConverter.GetBytes(resp);
             BitArray bits = new BitArray(buffer);
 
             //Определение дискретности
@@ -414,7 +409,7 @@ namespace PG_411_Configurator.HW
                 // There are up to three attempts, with a 200 ms pause after each failed exchange.
                 // Registers 0 to 5 hold the device type, the serial number and the three version
                 // words.
-                if (modbus.SendFc3Ushort(modbus_address, 0x00, 6, ref response))               //Запрашиваем регистры с 0 по 5
+                if (modbus.SendFc3Ushort(modbus_address, RegAddr_DevID, 6, ref response))               //Запрашиваем регистры с 0 по 5
                 {
                     // A type mismatch returns at once, without using the remaining attempts.
                     if (response[0] != ID)
@@ -486,7 +481,7 @@ namespace PG_411_Configurator.HW
         {
             // This reads 20 registers from 0x32: 8 signed temperatures, then, past Temp9 and
             // Temp10, the 8 coefficients from response[10], which is register 0x3C.
-            if (modbus.SendFc3Ushort(modbus_address, 0x32, 20, ref response))
+            if (modbus.SendFc3Ushort(modbus_address, RegAddr_Temp1, 20, ref response))
             {
                 for(int i = 0; i < 8; i++){
                     tempetatures[i] = (short)response[i];
@@ -546,14 +541,12 @@ namespace PG_411_Configurator.HW
 
         public void ConvertReadStatus(UInt16 resp, ref string[] statusList)
         {
-            byte[] buffer = new byte[2];
-            
             // Each set bit i puts the i-th text into statusList[i]. Clear bits leave their entries
             // unchanged, so the caller must pass at least 16 entries, cleared beforehand. A zero
             // register changes nothing.
             if (resp != 0)
             {
-                buffer = BitConverter.GetBytes(resp);
+                byte[] buffer = BitConverter.GetBytes(resp);
                 BitArray bits = new BitArray(buffer);
                 for (int i = 0; i < bits.Length; i++)
                 {
@@ -566,13 +559,11 @@ namespace PG_411_Configurator.HW
         }
         public void ConvertReadError(UInt16 resp, ref string[] errorList)
         {
-            byte[] buffer = new byte[8];
-
             // This uses the same bit-to-text mapping as ConvertReadStatus. Only a zero register
             // writes the text Отсутствуют, and only into errorList[0].
             if (resp != 0)
             {
-                buffer = BitConverter.GetBytes(resp);
+                byte[] buffer = BitConverter.GetBytes(resp);
                 BitArray bits = new BitArray(buffer);
                 for (int i = 0; i < bits.Length; i++)
                 {
@@ -943,12 +934,12 @@ namespace PG_411_Configurator.HW
                 // therefore use the device's current setting, not one left from an earlier read.
                 ConvertReadEdIzmAndDiscret(response[14], ref discret, ref unit);
                 conc = ConvertReadWithDiscret(response[8], discret);
-                concMg = ConvertReadWithDiscret(response[9], discret); ;
+                concMg = ConvertReadWithDiscret(response[9], discret);
                 conc_calib =ConvertReadWithDiscret( response[10], discret);
                 ConvertReadFormula(response[11], response[12], response[13], ref formula);
                 molar = ConvertReadWithDiscret(response[15], 100);
                 diap_izm = ConvertReadWithDiscret(response[16], discret);
-                dead_zone = ConvertReadWithDiscret(response[17], discret); ;
+                dead_zone = ConvertReadWithDiscret(response[17], discret);
                 porogs[0] = ConvertReadWithDiscretPorogs(response[18]); 
                 porogs[1] = ConvertReadWithDiscretPorogs(response[19]);
                 porogs[2] = ConvertReadWithDiscretPorogs(response[20]); 
@@ -978,7 +969,7 @@ namespace PG_411_Configurator.HW
                     voltage = (Convert.ToDouble(response[40]) / 1000.0).ToString();
                 }
                 fullEmkostAKB = response[41].ToString(); //Полная емкость аккумулятора
-                hysteresis = ConvertReadWithDiscret(response[46], discret); ;
+                hysteresis = ConvertReadWithDiscret(response[46], discret);
                 count_unread_archive = ConvertUINT32(response[47], response[48]);
             Thread.Sleep(200);
                 // The second block starts at 0x32. It holds 8 signed temperature points, then 8
@@ -1109,8 +1100,7 @@ namespace PG_411_Configurator.HW
                 // discreteness 100 gives 700 and "1,5" gives 150.
                 if (disc != 1)
                 {
-                    string[] str = new string[2];
-                    str = data.Split(',');
+                    string[] str = data.Split(',');
                     if (str.Length < 2)
                     {
                         if (disc != 100)
@@ -1147,13 +1137,12 @@ namespace PG_411_Configurator.HW
         /// <returns>2 конвертированных регистра</returns>
         UInt16[] ConvertWriteDeviceNumber()
         {
-            byte[] buffer = new byte[2];
             UInt16[] resp = new UInt16[2];
 
             // GetBytes returns four bytes here. On a little-endian machine, resp[0] gets the high
             // word and resp[1] the low word, matching ConvertUINT32: 65538 gives 0x0001 and
             // 0x0002.
-            buffer = BitConverter.GetBytes(device_number);
+            byte[] buffer = BitConverter.GetBytes(device_number);
 
             resp[1] = BitConverter.ToUInt16(buffer, 0);
              resp[0] = BitConverter.ToUInt16(buffer, 2);
@@ -1165,7 +1154,6 @@ namespace PG_411_Configurator.HW
         {
             UInt16 regOut = 0;
             BitArray bits = new BitArray(16);
-            byte[] buffer = new byte[2];
 
             bits[2] = false;//зарезервированный бит
             bits[3] = false; //зарезервированный бит
@@ -1190,7 +1178,7 @@ namespace PG_411_Configurator.HW
                 case 100:
                     {
                         bits[1] = true;
-                        bits[0] = false; ;
+                        bits[0] = false;
                         break;
                     }
             }
@@ -1275,7 +1263,7 @@ namespace PG_411_Configurator.HW
         public bool WriteEmkost()
         {
             response[0] = Convert.ToUInt16(fullEmkostAKB); //регистр емкости с новым значением, новый аккумулятор 
-            if (modbus.SendFc6(modbus_address, RegAddr_EmkostAKB, (ushort)response[0]))
+            if (modbus.SendFc6(modbus_address, RegAddr_EmkostAKB, response[0]))
             {                
                 return true;
             }
@@ -1288,7 +1276,7 @@ namespace PG_411_Configurator.HW
         public bool WriteHysteresis()
         {
             response[0] = ConvertWriteWithDiscret(hysteresis, discret);
-            if (modbus.SendFc6(modbus_address, RegAddr_Hysteresis, (ushort)response[0]))
+            if (modbus.SendFc6(modbus_address, RegAddr_Hysteresis, response[0]))
             {
                 return true;
             }
@@ -1299,7 +1287,7 @@ namespace PG_411_Configurator.HW
         public bool WritePassword()
         {
             response[0] = password; 
-            if (modbus.SendFc6(modbus_address, RegAddr_Password, (ushort)response[0]))
+            if (modbus.SendFc6(modbus_address, RegAddr_Password, response[0]))
             {
                 return true;
             }
@@ -1346,7 +1334,7 @@ namespace PG_411_Configurator.HW
             // response must hold at least 16 elements here.
             for (int i = 0; i < 8; i++)
             {
-                response[i] = (UInt16)linear[i];
+                response[i] = linear[i];
                 response[i + 8] = coefLinear[i];
             }
 
@@ -1381,9 +1369,8 @@ namespace PG_411_Configurator.HW
         {
             // The value goes to concentration register 0x09, and after a 200 ms pause the outcome
             // is read from 0x2E. The return value reflects only that read.
-            if (modbus.SendFc6(modbus_address, RegAddr_Conc, (UInt16)value)) ;
+            modbus.SendFc6(modbus_address, RegAddr_Conc, value);
 
-            
             Thread.Sleep(200);
             if (modbus.SendFc3(modbus_address, RegAddr_Er_Calib, 1, ref response2))
             {
@@ -1601,9 +1588,9 @@ namespace PG_411_Configurator.HW
         public bool WriteFormula()
         {
             ConvertWriteFormula(formula);
-            response[0] = Convert.ToUInt16(writeFormula[0]);  
-            response[1] = Convert.ToUInt16(writeFormula[1]);  
-            response[2] = Convert.ToUInt16(writeFormula[2]);  
+            response[0] = writeFormula[0];
+            response[1] = writeFormula[1];
+            response[2] = writeFormula[2];
             if (modbus.SendFc16Ushort(modbus_address, RegAddr_Formula, 3, response)) //запись формулы
             {
                 return true;
@@ -1654,9 +1641,9 @@ namespace PG_411_Configurator.HW
 
             response[0] = ConvertWriteWithDiscret(conc_calib, discret);
             ConvertWriteFormula(formula);
-            response[1] = Convert.ToUInt16(writeFormula[0]); 
-            response[2] = Convert.ToUInt16(writeFormula[1]);  
-            response[3] = Convert.ToUInt16(writeFormula[2]);  
+            response[1] = writeFormula[0];
+            response[2] = writeFormula[1];
+            response[3] = writeFormula[2];
             response[4] = ConvertWriteEdIzmAndDiscret(ref discret, ref unit);
             response[5] = Convert.ToUInt16(Convert.ToDouble(molar) * 100);
             response[6] = ConvertWriteWithDiscret(diap_izm, discret);
@@ -1767,8 +1754,7 @@ namespace PG_411_Configurator.HW
         {
             // Writing zero leaves service mode. The result is returned, but callers in this class
             // ignore it.
-            bool result = modbus.SendFc6(modbus_address, RegAddr_Status, 0X00);
-            return result;
+            return modbus.SendFc6(modbus_address, RegAddr_Status, 0X00);
          }
 
         public bool Boot()
