@@ -358,22 +358,22 @@ namespace PG_411_Configurator
                     logState.Document.Blocks.Clear();
                     logState.AppendText("Статус:");
                     // Covers all sixteen slots.
-                    for (int i = 0; !(i > 15); i++)
+                    for (int i = 0; i < 16; i++)
                     {
-                        if (!(statusList[i] is null))
+                        if (statusList[i] != null)
                         {
                             // Active status entries only.
                             logState.AppendText(Environment.NewLine + statusList[i]);
                         }
                     }
                     // Error entries follow the status entries in the log.
-                    if (!(errorList is null))
+                    if (errorList != null)
                     {
                         logState.AppendText(Environment.NewLine + Environment.NewLine + "Ошибки:");
                         // Covers all sixteen slots.
-                        for (int i = 0; !(i > 15); i++)
+                        for (int i = 0; i < 16; i++)
                         {
-                            if (!(errorList[i] is null))
+                            if (errorList[i] != null)
                             {
                                 // Active error entries only.
                                 logState.AppendText(Environment.NewLine + errorList[i]);
@@ -381,11 +381,11 @@ namespace PG_411_Configurator
                         }
                     }
                     // Raw concentration in the text box.
-                    TbConc.Text = Convert.ToString(pg.conc);
+                    TbConc.Text = pg.conc;
                     // The large label shows the mg/m3 value only when that unit is selected, and
                     // the raw concentration otherwise.
-                    if (pg.unit == "мг/м3") concLbl.Content = Convert.ToString(pg.concMg);
-                    else concLbl.Content = Convert.ToString(pg.conc);
+                    if (pg.unit == "мг/м3") concLbl.Content = pg.concMg;
+                    else concLbl.Content = pg.conc;
                     // The unit string from the device.
                     unitLbl.Content = pg.unit;
 
@@ -446,19 +446,19 @@ namespace PG_411_Configurator
                     // The state log is rebuilt on every full read.
                     logState.Document.Blocks.Clear();
                     logState.AppendText("Статус:");
-                    for (int i = 0; !(i > 15); i++)
+                    for (int i = 0; i < 16; i++)
                     {
-                        if (!(statusList[i] is null))
+                        if (statusList[i] != null)
                         {
                             logState.AppendText(Environment.NewLine + statusList[i]);
                         }
                     }
-                    if (!(errorList is null))
+                    if (errorList != null)
                     {
                         logState.AppendText(Environment.NewLine + Environment.NewLine + "Ошибки:");
-                        for (int i = 0; !(i > 15); i++)
+                        for (int i = 0; i < 16; i++)
                         {
-                            if (!(errorList[i] is null))
+                            if (errorList[i] != null)
                             {
                                 logState.AppendText(Environment.NewLine + errorList[i]);
                             }
@@ -468,9 +468,9 @@ namespace PG_411_Configurator
                     // Status slot 11 drives the BIAS box and slot 12 the auto-calibration box.
                     // Changing IsChecked here fires the Checked handlers, which mark write[7] and
                     // write[6].
-                    if (!(statusList[11] is null)) BiasCheck.IsChecked = true;
+                    if (statusList[11] != null) BiasCheck.IsChecked = true;
                     else BiasCheck.IsChecked = false;
-                    if (!(statusList[12] is null)) AutoCalibCheck.IsChecked = true;
+                    if (statusList[12] != null) AutoCalibCheck.IsChecked = true;
                     else AutoCalibCheck.IsChecked = false;
 
                     // This block already runs on the UI thread, so the sleep and
@@ -487,9 +487,9 @@ namespace PG_411_Configurator
                     if (statusList[14] == "Звук выключен") MuteImg.Source = new BitmapImage(new Uri("/img/Sound.png", UriKind.Relative));
                     else MuteImg.Source = new BitmapImage(new Uri("/img/Mute.png", UriKind.Relative));
                     // The concentration display as in ReadInput.
-                    TbConc.Text = Convert.ToString(pg.conc);
-                    if (pg.unit == "мг/м3") concLbl.Content = Convert.ToString(pg.concMg);
-                    else concLbl.Content = Convert.ToString(pg.conc);
+                    TbConc.Text = pg.conc;
+                    if (pg.unit == "мг/м3") concLbl.Content = pg.concMg;
+                    else concLbl.Content = pg.conc;
                     unitLbl.Content = pg.unit;
                     TbADC.Text = Convert.ToString(pg.acp[2]);
                     TbTempCPU.Text = Convert.ToString(pg.temperature);
@@ -550,17 +550,17 @@ namespace PG_411_Configurator
                     case 100: cbDiscret.SelectedItem = cbDiscret.Items[2]; break;
                 }
                 // The formula is shown as read from the device.
-                cbFormula.Text = Convert.ToString(pg.formula);
+                cbFormula.Text = pg.formula;
                 // The measuring range as read.
-                tbDiapRW.Text = Convert.ToString(pg.diap_izm);
+                tbDiapRW.Text = pg.diap_izm;
                 // acp[0] is the stored zero ADC point.
                 tbADC0.Text = Convert.ToString(pg.acp[0]);
                 // acp[1] is the stored span ADC point.
                 tbADCD.Text = Convert.ToString(pg.acp[1]);
                 // Threshold 1 as read.
-                tbPorog1.Text = Convert.ToString(pg.porogs[0]);
-                tbPorog2.Text = Convert.ToString(pg.porogs[1]);
-                tbPorog3.Text = Convert.ToString(pg.porogs[2]);
+                tbPorog1.Text = pg.porogs[0];
+                tbPorog2.Text = pg.porogs[1];
+                tbPorog3.Text = pg.porogs[2];
                 // A leading minus on a threshold string encodes the "Ниже" (below) direction. The
                 // sign is moved into the direction combo and stripped from the box. WriteParams
                 // and WriteService put it back when cbSignalPorogN has index 1.
@@ -583,9 +583,9 @@ namespace PG_411_Configurator
                 }
                 else cbSignalPorog3.SelectedIndex = 0;
                 // The calibration concentration is shown as read.
-                tbConcCal.Text = Convert.ToString(pg.conc_calib);
+                tbConcCal.Text = pg.conc_calib;
                 // Dead zone as read.
-                tbDeathZone.Text = Convert.ToString(pg.dead_zone);
+                tbDeathZone.Text = pg.dead_zone;
                 // Molar mass as read.
                 tbMolar.Text = pg.molar;
                 // The molar mass is padded to two decimals: "28" becomes "28,00" and "28,1"
@@ -667,8 +667,6 @@ namespace PG_411_Configurator
                         line.Values.Add(new ObservablePoint(time, Convert.ToDouble(pgDemo.conc[ind] / 10)));
                     }
                 }
-                // Counts the series.
-                SeriesCollection.Count();
             });
 
         }
@@ -734,12 +732,12 @@ namespace PG_411_Configurator
                                     case 2: pg.unit = "мг/м3"; break;
                                 }
                                 // The minus prefix encodes the "below" direction.
-                                if (cbSignalPorog1.SelectedIndex == 1) pg.porogs[0] = "-" + tbPorog1.Text.Replace(".", ".");
-                                else pg.porogs[0] = tbPorog1.Text.Replace(".", ".");
-                                if (cbSignalPorog2.SelectedIndex == 1) pg.porogs[1] = "-" + tbPorog2.Text.Replace(".", ".");
-                                else pg.porogs[1] = tbPorog2.Text.Replace(".", ".");
-                                if (cbSignalPorog3.SelectedIndex == 1) pg.porogs[2] = "-" + tbPorog3.Text.Replace(".", ".");
-                                else pg.porogs[2] = tbPorog3.Text.Replace(".", ".");
+                                if (cbSignalPorog1.SelectedIndex == 1) pg.porogs[0] = "-" + tbPorog1.Text;
+                                else pg.porogs[0] = tbPorog1.Text;
+                                if (cbSignalPorog2.SelectedIndex == 1) pg.porogs[1] = "-" + tbPorog2.Text;
+                                else pg.porogs[1] = tbPorog2.Text;
+                                if (cbSignalPorog3.SelectedIndex == 1) pg.porogs[2] = "-" + tbPorog3.Text;
+                                else pg.porogs[2] = tbPorog3.Text;
                                 // The calibration concentration and dead zone are sent as typed.
                                 pg.conc_calib = tbConcCal.Text;
                                 pg.dead_zone = tbDeathZone.Text;
@@ -865,9 +863,9 @@ namespace PG_411_Configurator
                 if (Math.Abs(pg.acp[0] - pg.acp[2]) >= 200)
                 {
                     // Confirmation for a large ADC gap.
-                    MessageBoxResult l = MessageBox.Show(
+                    MessageBoxResult answer = MessageBox.Show(
                         "Разница в АЦП более 200\nУбедитесь, что не подаете газ\nВыполнить калибровку?", "Внимание", MessageBoxButton.YesNo, MessageBoxImage.Question);
-                    if (l == MessageBoxResult.No)
+                    if (answer == MessageBoxResult.No)
                     {
                         // Cancelling returns to a full read.
                         action = "ReadAll";
@@ -889,16 +887,14 @@ namespace PG_411_Configurator
                     // concentration.
                     if (serviceMode)
                     {
-                        if (pg.WriteCalib0Service())
-                        { }
-                        else MessageBox.Show("Не удалось выполнить калибровку\n" + pg.calibError);
+                        if (!pg.WriteCalib0Service())
+                            MessageBox.Show("Не удалось выполнить калибровку\n" + pg.calibError);
                     }
                     else
                     {
                         // Zero command with concentration 0.
-                        if (pg.WriteCalib(0))
-                        { }
-                        else MessageBox.Show("Не удалось выполнить калибровку\n" + pg.calibError);
+                        if (!pg.WriteCalib(0))
+                            MessageBox.Show("Не удалось выполнить калибровку\n" + pg.calibError);
                     }
 
                     // Pause before leaving service mode.
@@ -930,11 +926,11 @@ namespace PG_411_Configurator
             modbus.SendFc3Ushort(pg.modbus_address, 7, 1, ref alarms);
             Thread.Sleep(200);
             // Splits the register into bytes for bit testing.
-            byte[] alar = BitConverter.GetBytes(alarms[0]); //преобразование значения в массив байт
+            byte[] alarmBytes = BitConverter.GetBytes(alarms[0]); //преобразование значения в массив байт
             // BitConverter gives the low byte first on little-endian machines and BitArray numbers
             // bits from bit 0 of the first byte. Index 14 is therefore bit 14 of the register
             // value.
-            BitArray bits = new BitArray(alar);  //представление значения в массиве битов
+            BitArray bits = new BitArray(alarmBytes);  //представление значения в массиве битов
             // Bit 14 clear means sound is on. The icon then changes to Sound.png, because the icon
             // shows the action the next click will take.
             if (!bits[14])
@@ -1261,7 +1257,7 @@ namespace PG_411_Configurator
                         {
                             if (!demoMode)
                             {
-                                if (sendCommand()) { }
+                                sendCommand();
                                 // Returns to polling whether or not the command worked.
                                 action = "ReadInput";
                             }
@@ -1281,7 +1277,7 @@ namespace PG_411_Configurator
                         {
                             // The device clock is set to this computer's local time.
                             pg.dateTime = DateTime.Now;
-                            if (pg.WriteDate()) { }
+                            pg.WriteDate();
                             // Returns to polling after the date write.
                             action = "ReadInput";
                         }
@@ -1343,8 +1339,8 @@ namespace PG_411_Configurator
                             if (!demoMode)
                             {
                                 // Device archive reset.
-                                if (pg.ResetArchive()) { }
-                                else MessageBox.Show("Не удалось обнулить архив", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                                if (!pg.ResetArchive())
+                                    MessageBox.Show("Не удалось обнулить архив", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                                 readLabel.Visibility = Visibility.Hidden;
                                 // Returns to polling after the reset attempt.
                                 action = "ReadInput";
@@ -1406,7 +1402,7 @@ namespace PG_411_Configurator
             message = "Не удалось записать:";
             this.Dispatcher.Invoke(() =>
             {
-                if (!(write is null))
+                if (write != null)
                 {
                     // Enters service mode before the group writes.
                     pg.Service();
@@ -1435,7 +1431,7 @@ namespace PG_411_Configurator
                         write[1] = false;
                         // Configuration group: every field of the block is copied from the boxes
                         // before one WriteConfiguration.
-                        pg.conc_calib = tbConcCal.Text.Replace(".", ".");
+                        pg.conc_calib = tbConcCal.Text;
                         // Formula as typed.
                         pg.formula = cbFormula.Text;
                         switch (cbDiscret.SelectedIndex)
@@ -1454,18 +1450,18 @@ namespace PG_411_Configurator
                             case 2: pg.unit = "мг/м3"; break;
                         }
                         // Molar mass as typed.
-                        pg.molar = tbMolar.Text.Replace(".", ".");
+                        pg.molar = tbMolar.Text;
                         // Range as typed.
-                        pg.diap_izm = tbDiapRW.Text.Replace(".", ".");
+                        pg.diap_izm = tbDiapRW.Text;
                         // Dead zone as typed.
-                        pg.dead_zone = tbDeathZone.Text.Replace(".", ".");
+                        pg.dead_zone = tbDeathZone.Text;
                         // The minus prefix restores the "below" direction for each threshold.
-                        if (cbSignalPorog1.SelectedIndex == 1) pg.porogs[0] = "-" + tbPorog1.Text.Replace(".", ".");
-                        else pg.porogs[0] = tbPorog1.Text.Replace(".", ".");
-                        if (cbSignalPorog2.SelectedIndex == 1) pg.porogs[1] = "-" + tbPorog2.Text.Replace(".", ".");
-                        else pg.porogs[1] = tbPorog2.Text.Replace(".", ".");
-                        if (cbSignalPorog3.SelectedIndex == 1) pg.porogs[2] = "-" + tbPorog3.Text.Replace(".", ".");
-                        else pg.porogs[2] = tbPorog3.Text.Replace(".", ".");
+                        if (cbSignalPorog1.SelectedIndex == 1) pg.porogs[0] = "-" + tbPorog1.Text;
+                        else pg.porogs[0] = tbPorog1.Text;
+                        if (cbSignalPorog2.SelectedIndex == 1) pg.porogs[1] = "-" + tbPorog2.Text;
+                        else pg.porogs[1] = tbPorog2.Text;
+                        if (cbSignalPorog3.SelectedIndex == 1) pg.porogs[2] = "-" + tbPorog3.Text;
+                        else pg.porogs[2] = tbPorog3.Text;
                         // An empty box or a value that does not fit its register lands in the
                         // catch, like the serial number above.
                         try
@@ -1978,7 +1974,7 @@ namespace PG_411_Configurator
             // Rescales the dependent values by a power of ten for each step between the old and
             // new discreteness index. Moving from index 0 to 1 turns a range of 100 into 10, and
             // moving from 2 back to 0 multiplies by 100.
-            int i = Convert.ToInt32(cbDiscret.SelectedIndex.ToString());
+            int i = cbDiscret.SelectedIndex;
             // Marks the discreteness combo as changed.
             cbDiscret.BorderBrush = new SolidColorBrush(Colors.Red);
             // Rescaling runs only when every value box can be parsed.
@@ -2532,7 +2528,7 @@ namespace PG_411_Configurator
         {
             // After an Abort the worker is no longer alive, so the timer stops itself rather than
             // raising flags nobody reads.
-            if (mainThread != null && mainThread.IsAlive == false)
+            if (mainThread != null && !mainThread.IsAlive)
             {
                 // Stops polling after the worker ended.
                 TimerPoll.Stop();
@@ -2593,7 +2589,6 @@ namespace PG_411_Configurator
                 XmlSerializer formatter = new XmlSerializer(typeof(PG_411));
                 using (FileStream fs = File.OpenRead((sender as OpenFileDialog).FileName))
                 {
-                    formatter = new XmlSerializer(typeof(PG_411));
                     // pg is replaced by a new instance built from the file. Anything XmlSerializer
                     // does not restore keeps its default in that instance.
                     pg = (PG_411)formatter.Deserialize(fs);
@@ -2605,7 +2600,7 @@ namespace PG_411_Configurator
                     this.Dispatcher.Invoke(() =>
                     {
                         // Closes any earlier import window first.
-                        if (!(import is null))
+                        if (import != null)
                         {
                             import.Close();
                         }
@@ -2748,7 +2743,7 @@ namespace PG_411_Configurator
         private void OpenConfigBtn_Click(object sender, RoutedEventArgs e)
         {
             // A live worker means a device or demo session.
-            if (!(mainThread is null) && mainThread.IsAlive)
+            if (mainThread != null && mainThread.IsAlive)
             {
                 action = "OpenConfig";
             }
@@ -2787,10 +2782,10 @@ namespace PG_411_Configurator
             if (cbFormula.Text == "O2")
             {
                 // Service mode skips the confirmation; None never equals Yes.
-                MessageBoxResult a = MessageBoxResult.None;
-                if (!serviceMode) a = MessageBox.Show("Для калибровки диапазона необходимо подать азот и дождаться стабилизации АЦП\n" +
+                MessageBoxResult answer = MessageBoxResult.None;
+                if (!serviceMode) answer = MessageBox.Show("Для калибровки диапазона необходимо подать азот и дождаться стабилизации АЦП\n" +
                     "После калибровки значение на приборе установится на 0\nКалибруем?", "Внимание", MessageBoxButton.YesNo);
-                if (serviceMode | a == MessageBoxResult.Yes)
+                if (serviceMode | answer == MessageBoxResult.Yes)
                 {
                     // Label shown before the loop runs Calib0.
                     readLabel.Content = "Калибруем...";
@@ -2832,9 +2827,9 @@ namespace PG_411_Configurator
             if (cbFormula.Text == "O2")
             {
                 // Service mode skips the confirmation here too.
-                MessageBoxResult a = MessageBoxResult.None;
-                if (!serviceMode) a = MessageBox.Show("Калибровка нуля производится по окружающему воздуху\nПосле калибровки значение на приборе установится 20,9\nКалибруем?", "Внимание", MessageBoxButton.YesNo);
-                if (serviceMode | a == MessageBoxResult.Yes)
+                MessageBoxResult answer = MessageBoxResult.None;
+                if (!serviceMode) answer = MessageBox.Show("Калибровка нуля производится по окружающему воздуху\nПосле калибровки значение на приборе установится 20,9\nКалибруем?", "Внимание", MessageBoxButton.YesNo);
+                if (serviceMode | answer == MessageBoxResult.Yes)
                 {
                     // O2 zero calibration in ambient air writes 20,9 through CalibDiap.
                     if (!demoMode) action = "CalibDiapDirect";
@@ -2854,7 +2849,7 @@ namespace PG_411_Configurator
             {
                 // The progress text chosen here also tells the demo branch of "Mute" which way to
                 // switch.
-                if (MuteImg.Source.ToString().Contains((new BitmapImage(new Uri("/img/Sound.png", UriKind.Relative)).ToString())) == true)
+                if (MuteImg.Source.ToString().Contains(new BitmapImage(new Uri("/img/Sound.png", UriKind.Relative)).ToString()))
                     readLabel.Content = "Включаем звук...";
                 else readLabel.Content = "Выключаем звук...";
                 readLabel.Visibility = Visibility.Visible;
@@ -2876,7 +2871,7 @@ namespace PG_411_Configurator
         {
             // The worker is stopped and the port closed before the bootloader window opens.
             // "UpdatePO" has no case in MainThread.
-            if (!(mainThread is null) && mainThread.IsAlive == true)
+            if (mainThread != null && mainThread.IsAlive)
             {
                 mainThread.Abort();
                 pg.ClosePort();
@@ -3030,20 +3025,20 @@ namespace PG_411_Configurator
                         break;
                 }
                 // Fills the boxes from the demo data.
-                cbFormula.Text = Convert.ToString(pgDemo.formula);
+                cbFormula.Text = pgDemo.formula;
                 tbADC0.Text = Convert.ToString(pgDemo.acp[0]);
                 tbADCD.Text = Convert.ToString(pgDemo.acp[1]);
-                tbPorog1.Text = Convert.ToString(pgDemo.porogs[0]);
-                tbPorog2.Text = Convert.ToString(pgDemo.porogs[1]);
-                tbPorog3.Text = Convert.ToString(pgDemo.porogs[2]);
-                tbConcCal.Text = Convert.ToString(pgDemo.conc_calib);
-                tbDeathZone.Text = Convert.ToString(pgDemo.dead_zone);
-                tbMolar.Text = Convert.ToString(pgDemo.molar);
+                tbPorog1.Text = pgDemo.porogs[0];
+                tbPorog2.Text = pgDemo.porogs[1];
+                tbPorog3.Text = pgDemo.porogs[2];
+                tbConcCal.Text = pgDemo.conc_calib;
+                tbDeathZone.Text = pgDemo.dead_zone;
+                tbMolar.Text = pgDemo.molar;
                 VoltageTxt.Text = pgDemo.voltage.ToString();
                 DayCalibTxt.Text = pgDemo.day_pover.ToString();
                 PasswordTxt.Text = pgDemo.password.ToString();
                 PeriodTxt.Text = pgDemo.period_archive.ToString();
-                HystTxt.Text = pgDemo.hysteresis.ToString();
+                HystTxt.Text = pgDemo.hysteresis;
                 // Demo values are not edits.
                 DelRedBorder();
                 // The first demo pass plots immediately.
