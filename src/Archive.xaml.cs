@@ -767,7 +767,7 @@ namespace PG_411_Configurator
         /// </summary>
         /// <param name="sender">Кнопка</param>
         /// <param name="e">Параметры</param>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void ReadNumberBtn_Click(object sender, RoutedEventArgs e)
         {
             // An empty or non-numeric end number passes through so ReadOnNumber can show its
             // "enter numbers" message. Otherwise the end must not exceed the count shown in
@@ -788,7 +788,7 @@ namespace PG_411_Configurator
         /// </summary>
         /// <param name="sender">Кнопка</param>
         /// <param name="e">Параметры</param>
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void ReadDateBtn_Click(object sender, RoutedEventArgs e)
         {
             archive = "Date";
         }
@@ -798,7 +798,7 @@ namespace PG_411_Configurator
         /// </summary>
         /// <param name="sender">Кнопка</param>
         /// <param name="e">Параметры</param>
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void ResetFilterBtn_Click(object sender, RoutedEventArgs e)
         {
             // Setting these to null fires both change handlers; the filter is cleared last so
             // nothing they set remains.
@@ -813,7 +813,7 @@ namespace PG_411_Configurator
         /// </summary>
         /// <param name="sender">Кнопка</param>
         /// <param name="e">Параметры</param>
-        private void Button_Click_3(object sender, RoutedEventArgs e)
+        private void ReadFromFile_Click(object sender, RoutedEventArgs e)
         {
             archive = "OpenFile";
         }
@@ -823,7 +823,7 @@ namespace PG_411_Configurator
         /// </summary>
         /// <param name="sender">Кнопка</param>
         /// <param name="e">Параметры</param>
-        private void Button_Click_4(object sender, RoutedEventArgs e)
+        private void SaveBtn_Click(object sender, RoutedEventArgs e)
         {
             archive = "SaveFile";
         }
@@ -858,7 +858,7 @@ namespace PG_411_Configurator
         /// </summary>
         /// <param name="sender">Кнопка</param>
         /// <param name="e">Параметры</param>
-        private void Button_Click_5(object sender, RoutedEventArgs e)
+        private void ReadUnreadBtn_Click(object sender, RoutedEventArgs e)
         {
             archive = "ReadUnread";
         }

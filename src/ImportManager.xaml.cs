@@ -50,14 +50,14 @@ namespace PG_411_Configurator
                 molarLbl.Visibility = Visibility.Hidden;
                 allGroup1.Visibility= Visibility.Hidden;
                 labelService.Visibility= Visibility.Hidden;
-                Button1.Visibility = Visibility.Hidden;
-                Button2.Visibility = Visibility.Hidden;
+                ResetAllBtn.Visibility = Visibility.Hidden;
+                CheckAllBtn.Visibility = Visibility.Hidden;
                 this.Width = 260;
                 SP_Top.Width = 260;
                 this.Height = 350;
-                Thickness margin = Button3.Margin;
+                Thickness margin = WriteBtn.Margin;
                 margin.Left = 61;
-                Button3.Margin = margin;
+                WriteBtn.Margin = margin;
                 margin = recordLabel.Margin;
                 margin.Left = 17;
                 recordLabel.Margin = margin;
@@ -91,7 +91,7 @@ namespace PG_411_Configurator
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void WriteBtn_Click(object sender, RoutedEventArgs e)
         {
             // Nothing is written unless the user answers Yes.
             MessageBoxResult result = MessageBox.Show("Вы уверены, что хотите записать выбранные параметры?", "Внимание", MessageBoxButton.YesNo);
@@ -111,7 +111,7 @@ namespace PG_411_Configurator
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void CheckAllBtn_Click(object sender, RoutedEventArgs e)
         {
             allGroup1.IsChecked = true;
             allGroup2.IsChecked = true;
@@ -127,7 +127,7 @@ namespace PG_411_Configurator
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Button_Click_3(object sender, RoutedEventArgs e)
+        private void ResetAllBtn_Click(object sender, RoutedEventArgs e)
         {
             allGroup1.IsChecked = false;
             allGroup2.IsChecked = false;
@@ -155,9 +155,9 @@ namespace PG_411_Configurator
                 progressBar.Maximum = countImport;
                 // Every input is disabled because each step reads its checkbox only when that step
                 // runs. A tick changed mid-run would change what gets written.
-                Button1.IsEnabled = false;
-                Button2.IsEnabled = false;
-                Button3.IsEnabled = false;
+                ResetAllBtn.IsEnabled = false;
+                CheckAllBtn.IsEnabled = false;
+                WriteBtn.IsEnabled = false;
 
                 labelService.IsEnabled = false;
                 labelGeneral.IsEnabled = false;
@@ -491,9 +491,9 @@ namespace PG_411_Configurator
                 progressBar.Visibility = Visibility.Hidden;
                 recordLabel.Visibility = Visibility.Hidden;
                 opacityGrid.Visibility = Visibility.Hidden;
-                Button1.IsEnabled = true;
-                Button2.IsEnabled = true;
-                Button3.IsEnabled = true;
+                ResetAllBtn.IsEnabled = true;
+                CheckAllBtn.IsEnabled = true;
+                WriteBtn.IsEnabled = true;
 
                 labelService.IsEnabled = true;
                 labelGeneral.IsEnabled = true;

@@ -2867,7 +2867,7 @@ namespace PG_411_Configurator
         }
 
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void UpdatePO_Click(object sender, RoutedEventArgs e)
         {
             // The worker is stopped and the port closed before the bootloader window opens.
             // "UpdatePO" has no case in MainThread.
