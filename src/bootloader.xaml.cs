@@ -313,9 +313,9 @@ namespace PG_411_Configurator
             int lines = 0;
             int count = 0;
             bool previous_packet_encrypted = false;
-            bool encrypted = false;
-            bool encryption_mode = false;
             bool end_of_file = false;
+            bool encryption_mode = false;
+            bool encryption_checked = false;
             while ((count = flash_data_str.IndexOf(':', count)) != -1)
             {
                 ++count;
@@ -353,7 +353,7 @@ namespace PG_411_Configurator
                     };
                     Array.Copy(ReceivedNoHexArr, 4, StrStruct.Data, 0, StrStruct.Data.Length);
 
-                    if (!end_of_file)
+                    if (!encryption_checked)
                     {
                         if (StrStruct.Data.Length == 16)
                         {
@@ -372,7 +372,7 @@ namespace PG_411_Configurator
                                     previous_packet_encrypted = true;
                                 }
                             }
-                            end_of_file = true;
+                            encryption_checked = true;
                         }
                     }
                     
@@ -407,7 +407,7 @@ namespace PG_411_Configurator
                     }
                     else if (StrStruct.RecType == 1)
                     {
-                        encrypted = true;
+                        end_of_file = true;
                         break;
                     }
                     else if (StrStruct.RecType == 0)
@@ -457,7 +457,7 @@ namespace PG_411_Configurator
                     WriteData[PackCounter].CheckSum = CRC;
                     PackCounter++;
                 }
-                if (encrypted)
+                if (end_of_file)
                 {
                     pages_count = PackCounter;
                     break;
