@@ -190,8 +190,7 @@ namespace PG_411_Configurator
             {
                 // Replaces both fullArchive and recordsList with the loaded instances, so the
                 // earlier Clear in OpenFile only matters when the dialog is cancelled.
-                FullArchive newArch = (FullArchive)formatter.Deserialize(fs);
-                fullArchive = newArch;
+                fullArchive = (FullArchive)formatter.Deserialize(fs);
                 recordsList = fullArchive.records;
             }
             dGrid.Dispatcher.Invoke(() => RefreshItemsSource());
@@ -207,10 +206,10 @@ namespace PG_411_Configurator
         private bool ParseRec(byte[] arr, int offset)
         {
             ArchiveRecord arch_rec = new ArchiveRecord();
-            String Hex = "";
-            String hHex = "";
-            String dHex = "";
-            String csHex = "";
+            String idHex = "";
+            String dateHex = "";
+            String concHex = "";
+            String statusHex = "";
 
             try
             {
@@ -230,56 +229,56 @@ namespace PG_411_Configurator
                         if (arr[offset - 1].ToString("X").Length < 2)
                         {
                             if (arr[offset - 2].ToString("X").Length < 2)
-                                Hex = arr[offset].ToString("X") + "0" + arr[offset - 1].ToString("X") + "0" + arr[offset - 2].ToString("X");
+                                idHex = arr[offset].ToString("X") + "0" + arr[offset - 1].ToString("X") + "0" + arr[offset - 2].ToString("X");
                             else
-                                Hex = arr[offset].ToString("X") + "0" + arr[offset - 1].ToString("X") + arr[offset - 2].ToString("X");
+                                idHex = arr[offset].ToString("X") + "0" + arr[offset - 1].ToString("X") + arr[offset - 2].ToString("X");
                         }
                         else
                         {
                             if (arr[offset - 2].ToString("X").Length < 2)
-                                Hex = arr[offset].ToString("X") + arr[offset - 1].ToString("X") + "0" + arr[offset - 2].ToString("X");
+                                idHex = arr[offset].ToString("X") + arr[offset - 1].ToString("X") + "0" + arr[offset - 2].ToString("X");
                             else
-                                Hex = arr[offset].ToString("X") + arr[offset - 1].ToString("X") + arr[offset - 2].ToString("X");
+                                idHex = arr[offset].ToString("X") + arr[offset - 1].ToString("X") + arr[offset - 2].ToString("X");
                         }
-                        arch_rec.ID = UInt32.Parse(Hex, System.Globalization.NumberStyles.HexNumber);
+                        arch_rec.ID = UInt32.Parse(idHex, System.Globalization.NumberStyles.HexNumber);
 
                         // Date is the 32-bit count of seconds in bytes +4..+7 added to the 1970
                         // epoch. Example: bytes 00 10 5E 5F give 0x5F5E1000 = 1600000000 s.
                         offset += 4;
                         //Расшифровка даты
-                        hHex = arr[offset].ToString("X");
+                        dateHex = arr[offset].ToString("X");
                         if (arr[offset - 1].ToString("X").Length < 2)
-                            hHex += "0";
-                        hHex += arr[offset - 1].ToString("X");
+                            dateHex += "0";
+                        dateHex += arr[offset - 1].ToString("X");
 
                         if (arr[offset - 2].ToString("X").Length < 2)
-                            hHex += "0";
-                        hHex += arr[offset - 2].ToString("X");
+                            dateHex += "0";
+                        dateHex += arr[offset - 2].ToString("X");
 
                         if (arr[offset - 3].ToString("X").Length < 2)
-                            hHex += "0";
-                        hHex += arr[offset - 3].ToString("X");
-                        arch_rec.Date = new DateTime(1970, 1, 1, 0, 0, 0).AddSeconds(Convert.ToDouble(UInt32.Parse(hHex, System.Globalization.NumberStyles.HexNumber)));
+                            dateHex += "0";
+                        dateHex += arr[offset - 3].ToString("X");
+                        arch_rec.Date = new DateTime(1970, 1, 1, 0, 0, 0).AddSeconds(Convert.ToDouble(UInt32.Parse(dateHex, System.Globalization.NumberStyles.HexNumber)));
 
                         // Status is the 16-bit value in bytes +8..+9.
                         offset += 2;
                         //Статус
                         if (arr[offset - 1].ToString("X").Length < 2)
-                            csHex = arr[offset].ToString("X") + "0" + arr[offset - 1].ToString("X");
+                            statusHex = arr[offset].ToString("X") + "0" + arr[offset - 1].ToString("X");
                         else
-                            csHex = arr[offset].ToString("X") + arr[offset - 1].ToString("X");
-                        arch_rec.Status = (UInt16)UInt32.Parse(csHex, System.Globalization.NumberStyles.HexNumber);
+                            statusHex = arr[offset].ToString("X") + arr[offset - 1].ToString("X");
+                        arch_rec.Status = (UInt16)UInt32.Parse(statusHex, System.Globalization.NumberStyles.HexNumber);
 
                         //Расшифровка концентрации
                         offset += 2;
                         //Концентрация
                         if (arr[offset - 1].ToString("X").Length < 2)
-                            dHex = arr[offset].ToString("X") + "0" + arr[offset - 1].ToString("X");
+                            concHex = arr[offset].ToString("X") + "0" + arr[offset - 1].ToString("X");
                         else
-                            dHex = arr[offset].ToString("X") + arr[offset - 1].ToString("X");
+                            concHex = arr[offset].ToString("X") + arr[offset - 1].ToString("X");
                         // Raw 16-bit value from bytes +10..+11 divided by the device's discret.
                         // Example: 0x01F4 = 500 with discret 10 gives 50.
-                        arch_rec.Концентрация = Convert.ToDouble(UInt32.Parse(dHex, System.Globalization.NumberStyles.HexNumber)) / main.pg.discret;
+                        arch_rec.Концентрация = Convert.ToDouble(UInt32.Parse(concHex, System.Globalization.NumberStyles.HexNumber)) / main.pg.discret;
 
                         // Byte +12 is read as signed, so 0xFB gives -5. Byte +13 is the error code
                         // and byte +14 is the event code. Byte +15 is not read.
@@ -682,7 +681,6 @@ namespace PG_411_Configurator
                     // Exports all of recordsList, ignoring any grid filter.
                     for (int i = 0; i < recordsList.Count; i++)
                     {
-                        rec = "";
                         rec = recordsList[i].ID.ToString();
                         rec += ";" + recordsList[i].Date.ToString();
                         rec += ";" + recordsList[i].Status.ToString();
