@@ -236,7 +236,7 @@ namespace PG_411_Configurator
             DemoBtn.IsEnabled = true;
             // Device-bound controls stay disabled until a successful ReadAll or demo mode enables
             // them.
-            Hide();
+            DisableDeviceControls();
             GetPorts();
             // Placeholder item so that the combo is not empty when no serial ports exist.
             if (cbPort.Items.Count < 1)
@@ -1216,7 +1216,7 @@ namespace PG_411_Configurator
                                 cbPort.IsEnabled = true;
                                 DemoBtn.IsEnabled = true;
                                 reconLabel.Visibility = Visibility.Hidden;
-                                Hide();
+                                DisableDeviceControls();
                                 ConnectImg.Source = new BitmapImage(new Uri("/img/Connect.png", UriKind.Relative));
                                 ConnectBtn.ToolTip = "Подключиться";
                             }
@@ -1233,7 +1233,7 @@ namespace PG_411_Configurator
                             reconLabel.Visibility = Visibility.Visible;
                             reconLabel.Content = "Связь с прибором потеряна\nПовторное подключение...";
                             reconLabel.Foreground = System.Windows.Media.Brushes.Red;
-                            Hide();
+                            DisableDeviceControls();
                             // No file import while the link is down.
                             OpenConfigBtn.IsEnabled = false;
                         });
@@ -1722,11 +1722,10 @@ namespace PG_411_Configurator
         }
 
         /// <summary>
-        /// This Hide is the class's own method and hides the inherited Window.Hide. It only
-        /// disables the device-bound buttons and panels; the window itself stays on screen. The
-        /// constructor, Disconnect, TryConnect and the update and demo handlers all rely on that.
+        /// Disables the device-bound buttons and panels; the window itself stays on screen. The
+        /// constructor, Disconnect, TryConnect and the update and demo handlers call it.
         /// </summary>
-        private void Hide()
+        private void DisableDeviceControls()
         {
             // Every device-bound control is disabled here.
             MuteBtn.IsEnabled = false;
@@ -2877,7 +2876,7 @@ namespace PG_411_Configurator
                 pg.ClosePort();
                 DemoBtn.IsEnabled = true;
                 cbPort.IsEnabled = true;
-                Hide();
+                DisableDeviceControls();
                 ConnectImg.Source = new BitmapImage(new Uri("/img/Connect.png", UriKind.Relative));
                 ConnectBtn.ToolTip = "Подключиться";
                 DemoBtn.Content = "В демо";
@@ -3067,7 +3066,7 @@ namespace PG_411_Configurator
                 // Hides the demo banner.
                 demoLbl.Visibility = Visibility.Hidden;
                 // Disables the device controls again.
-                Hide();
+                DisableDeviceControls();
                 // Clears edit marks left from the demo.
                 DelRedBorder();
             }
