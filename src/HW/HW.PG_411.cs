@@ -113,7 +113,7 @@ namespace PG_411_Configurator.HW
         /// hold as many elements as they fill. WriteLinear needs 16.
         /// </summary>
         ushort[] response = new ushort[25];
-        short[] response2 = new short[25];
+        short[] signedResponse = new short[25];
         List<byte> command = new List<byte>();
         /// <summary>
         /// Identification sets this to 0, 1 or 2 from the firmware version. It selects register
@@ -455,9 +455,9 @@ namespace PG_411_Configurator.HW
         }
         public bool ReadFullEmkost()
         {
-            if (modbus.SendFc3(modbus_address, RegAddr_EmkostAKB, 1, ref response2))
+            if (modbus.SendFc3(modbus_address, RegAddr_EmkostAKB, 1, ref signedResponse))
             {
-                fullEmkostAKB = response2[0].ToString();
+                fullEmkostAKB = signedResponse[0].ToString();
                 return true;
             }
             else
@@ -467,9 +467,9 @@ namespace PG_411_Configurator.HW
         }
         public bool ReadProcent()
         {
-            if (modbus.SendFc3(modbus_address, RegAddr_ProcentAKB, 1, ref response2))
+            if (modbus.SendFc3(modbus_address, RegAddr_ProcentAKB, 1, ref signedResponse))
             {
-                procentAKB = response2[0].ToString();
+                procentAKB = signedResponse[0].ToString();
                 return true;
             }
             else
@@ -665,11 +665,11 @@ namespace PG_411_Configurator.HW
 
         public bool ReadACP()
         {
-            if (modbus.SendFc3(modbus_address, RegAddr_ACP_0, 3, ref response2))
+            if (modbus.SendFc3(modbus_address, RegAddr_ACP_0, 3, ref signedResponse))
             {
-                acp[0] = response2[0];
-                acp[1] = response2[1];
-                acp[2] = response2[2];
+                acp[0] = signedResponse[0];
+                acp[1] = signedResponse[1];
+                acp[2] = signedResponse[2];
                 return true;
             }
             else
@@ -692,9 +692,9 @@ namespace PG_411_Configurator.HW
         }
         public bool ReadTemperature()
         {
-            if (modbus.SendFc3(modbus_address, RegAddr_Temp, 1, ref response2)) 
+            if (modbus.SendFc3(modbus_address, RegAddr_Temp, 1, ref signedResponse)) 
             {
-                temperature = response2[0];
+                temperature = signedResponse[0];
                 return true;
             }
             else
@@ -1372,9 +1372,9 @@ namespace PG_411_Configurator.HW
             modbus.SendFc6(modbus_address, RegAddr_Conc, value);
 
             Thread.Sleep(200);
-            if (modbus.SendFc3(modbus_address, RegAddr_Er_Calib, 1, ref response2))
+            if (modbus.SendFc3(modbus_address, RegAddr_Er_Calib, 1, ref signedResponse))
             {
-                calibError = ConvertCalibErr(response2[0]);
+                calibError = ConvertCalibErr(signedResponse[0]);
                 return true;
             }
             else
