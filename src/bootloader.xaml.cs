@@ -152,7 +152,6 @@ namespace PG_411_Configurator
             range.Text = text;
             range.ApplyPropertyValue(TextElement.ForegroundProperty, brush);
             range.ApplyPropertyValue(TextElement.FontWeightProperty, FontWeight);
-            box.SelectionBrush = brush; 
         }
 
         private void SwitchMode(Int32 Mode)
